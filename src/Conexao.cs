@@ -1,0 +1,29 @@
+using MySqlConnector;
+
+namespace Transportadora_1
+{
+    /// <summary>
+    /// Gives callers their own opened MySQL connection; each caller owns it and must dispose it
+    /// when done.
+    /// </summary>
+    public class Conexao
+    {
+
+        public static MySqlConnection Abrir()
+        {
+            MySqlConnection conn = new MySqlConnection(@"Server=db.example;
+                  Port=3306;
+                  Database=app_database;
+                  User ID=<DB_USER>;
+                  Password=<DB_PASSWORD>;
+                  Character Set=utf8mb4;
+                  SslMode=None;");
+            // A failed open throws here and the connection is never returned.
+            conn.Open();
+
+            return conn;
+
+
+        }
+    }
+}
