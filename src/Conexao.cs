@@ -1,3 +1,4 @@
+using System;
 using MySqlConnector;
 
 namespace Transportadora_1
@@ -11,7 +12,8 @@ namespace Transportadora_1
 
         public static MySqlConnection Abrir()
         {
-            MySqlConnection conn = new MySqlConnection(@"Server=db.example;
+            // LOGISIMPLE_DB, when set, holds the whole connection string.
+            MySqlConnection conn = new MySqlConnection(Environment.GetEnvironmentVariable("LOGISIMPLE_DB") ?? @"Server=db.example;
                   Port=3306;
                   Database=app_database;
                   User ID=<DB_USER>;

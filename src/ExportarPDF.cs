@@ -376,13 +376,13 @@ namespace Transportadora_1
             foreach (string titulo in titulos)
             {
                 PdfPCell cell = new PdfPCell(new Phrase(titulo,
-                    FontFactory.GetFont("Helvetica-Bold", 7.5f, BaseColor.WHITE)));
+                    FontFactory.GetFont("Helvetica-Bold", 7.5f, BaseColor.White)));
 
                 cell.BackgroundColor = new BaseColor(45, 45, 45);
                 cell.HorizontalAlignment = Element.ALIGN_CENTER;
                 cell.VerticalAlignment = Element.ALIGN_MIDDLE;
                 cell.Padding = 4;
-                cell.BorderColor = BaseColor.WHITE;
+                cell.BorderColor = BaseColor.White;
                 tabela.AddCell(cell);
             }
 
@@ -835,7 +835,7 @@ namespace Transportadora_1
         private static void AdicionarCelulaResumo(PdfPTable tabela, string etiqueta, string valor)
         {
             PdfPCell cEtiqueta = new PdfPCell(new Phrase(etiqueta, FontFactory.GetFont("Helvetica-Bold", 9)));
-            cEtiqueta.BackgroundColor = BaseColor.LIGHT_GRAY;
+            cEtiqueta.BackgroundColor = BaseColor.LightGray;
             cEtiqueta.Padding = 5;
             tabela.AddCell(cEtiqueta);
 
@@ -861,7 +861,7 @@ namespace Transportadora_1
             foreach (string titulo in titulos)
             {
                 PdfPCell cell = new PdfPCell(new Phrase(titulo, FontFactory.GetFont("Helvetica-Bold", 8)));
-                cell.BackgroundColor = BaseColor.LIGHT_GRAY;
+                cell.BackgroundColor = BaseColor.LightGray;
                 cell.HorizontalAlignment = Element.ALIGN_CENTER;
                 cell.VerticalAlignment = Element.ALIGN_MIDDLE;
                 cell.Padding = 4;
@@ -1106,7 +1106,7 @@ namespace Transportadora_1
             {
                 // Both branches use 9pt, so header size does not depend on guia.
                 PdfPCell cell = new PdfPCell(new Phrase(coluna.ColumnName, FontFactory.GetFont("Helvetica-Bold", guia ? 9 : 9)));
-                cell.BackgroundColor = BaseColor.LIGHT_GRAY;
+                cell.BackgroundColor = BaseColor.LightGray;
                 cell.HorizontalAlignment = Element.ALIGN_CENTER;
                 cell.VerticalAlignment = Element.ALIGN_MIDDLE;
                 cell.Padding = 5;

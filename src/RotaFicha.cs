@@ -7,8 +7,8 @@ namespace Transportadora_1
         /// </summary>
         public RotaFicha(int? rotaId = null)
             : base(
-                  isOperacional: true,
-                  rotaIdToOpen: rotaId)
+                  modoFicha: true,
+                  rotaId: rotaId)
         {
         }
     }
