@@ -112,7 +112,7 @@ namespace Transportadora_1
                         Id,
                         Codigo,
                         Nome,
-                        Codigo + ' - ' + Nome AS Descricao
+                        CONCAT(Codigo, ' - ', Nome) AS Descricao
                     FROM ArtigosArmazem
                     WHERE Estado = 'Ativo'
                     ORDER BY Codigo, Nome", conexao))
@@ -142,11 +142,11 @@ namespace Transportadora_1
                     SELECT
                         Id,
                         Codigo,
-                        Codigo +
+                        CONCAT(Codigo,
                             CASE
                                 WHEN IFNULL(Descricao, '') = '' THEN ''
-                                ELSE ' - ' + Descricao
-                            END AS Descricao
+                                ELSE CONCAT(' - ', Descricao)
+                            END) AS Descricao
                     FROM ArmazemLocalizacoes
                     WHERE Estado <> 'Inativa'
                     ORDER BY Codigo", conexao))
@@ -197,13 +197,13 @@ namespace Transportadora_1
                     LEFT JOIN ArmazemLocalizacoes LD
                         ON LD.Id = M.LocalizacaoDestinoId
                     WHERE @Pesquisa = ''
-                       OR M.Tipo LIKE '%' + @Pesquisa + '%'
-                       OR A.Codigo LIKE '%' + @Pesquisa + '%'
-                       OR A.Nome LIKE '%' + @Pesquisa + '%'
-                       OR IFNULL(LO.Codigo, '') LIKE '%' + @Pesquisa + '%'
-                       OR IFNULL(LD.Codigo, '') LIKE '%' + @Pesquisa + '%'
-                       OR IFNULL(M.Utilizador, '') LIKE '%' + @Pesquisa + '%'
-                       OR IFNULL(M.Observacao, '') LIKE '%' + @Pesquisa + '%'
+                       OR M.Tipo LIKE CONCAT('%', @Pesquisa, '%')
+                       OR A.Codigo LIKE CONCAT('%', @Pesquisa, '%')
+                       OR A.Nome LIKE CONCAT('%', @Pesquisa, '%')
+                       OR IFNULL(LO.Codigo, '') LIKE CONCAT('%', @Pesquisa, '%')
+                       OR IFNULL(LD.Codigo, '') LIKE CONCAT('%', @Pesquisa, '%')
+                       OR IFNULL(M.Utilizador, '') LIKE CONCAT('%', @Pesquisa, '%')
+                       OR IFNULL(M.Observacao, '') LIKE CONCAT('%', @Pesquisa, '%')
                     ORDER BY M.DataMovimento DESC, M.Id DESC", conexao))
                 {
                     // The search text is trimmed and sent as a parameter; an empty value makes the
@@ -336,9 +336,10 @@ namespace Transportadora_1
         {
             using (MySqlCommand comando = new MySqlCommand(@"
                 SELECT Quantidade
-                FROM StockLocalizacoes WITH (UPDLOCK, HOLDLOCK)
+                FROM StockLocalizacoes
                 WHERE ArtigoId = @ArtigoId
-                  AND LocalizacaoId = @LocalizacaoId", conexao, transacao))
+                  AND LocalizacaoId = @LocalizacaoId
+                FOR UPDATE", conexao, transacao))
             {
                 comando.Parameters.Add("@ArtigoId", MySqlDbType.Int32).Value = artigoId;
                 comando.Parameters.Add("@LocalizacaoId", MySqlDbType.Int32).Value = localizacaoId;
@@ -363,29 +364,15 @@ namespace Transportadora_1
             // A row for this article and location is created on first entry with StockMinimo 0;
             // later entries add to the existing quantity instead of inserting a duplicate.
             using (MySqlCommand comando = new MySqlCommand(@"
-                IF EXISTS
-                (
-                    SELECT 1
-                    FROM StockLocalizacoes WITH (UPDLOCK, HOLDLOCK)
-                    WHERE ArtigoId = @ArtigoId
-                      AND LocalizacaoId = @LocalizacaoId
-                )
-                BEGIN
-                    UPDATE StockLocalizacoes
-                    SET Quantidade = Quantidade + @Quantidade,
-                        DataAtualizacao = GETDATE()
-                    WHERE ArtigoId = @ArtigoId
-                      AND LocalizacaoId = @LocalizacaoId
-                END
-                ELSE
-                BEGIN
-                    INSERT INTO StockLocalizacoes
-                        (ArtigoId, LocalizacaoId, Quantidade,
-                         StockMinimo, DataAtualizacao)
-                    VALUES
-                        (@ArtigoId, @LocalizacaoId, @Quantidade,
-                         0, GETDATE())
-                END", conexao, transacao))
+                INSERT INTO StockLocalizacoes
+                    (ArtigoId, LocalizacaoId, Quantidade,
+                     StockMinimo, DataAtualizacao)
+                VALUES
+                    (@ArtigoId, @LocalizacaoId, @Quantidade,
+                     0, NOW())
+                ON DUPLICATE KEY UPDATE
+                    Quantidade = Quantidade + @Quantidade,
+                    DataAtualizacao = NOW()", conexao, transacao))
             {
                 comando.Parameters.Add("@ArtigoId", MySqlDbType.Int32).Value = artigoId;
                 comando.Parameters.Add("@LocalizacaoId", MySqlDbType.Int32).Value = localizacaoId;
@@ -431,7 +418,7 @@ namespace Transportadora_1
             using (MySqlCommand comando = new MySqlCommand(@"
                 UPDATE StockLocalizacoes
                 SET Quantidade = Quantidade - @Quantidade,
-                    DataAtualizacao = GETDATE()
+                    DataAtualizacao = NOW()
                 WHERE ArtigoId = @ArtigoId
                   AND LocalizacaoId = @LocalizacaoId", conexao, transacao))
             {
@@ -607,7 +594,7 @@ namespace Transportadora_1
                         VALUES
                             (@Tipo, @ArtigoId, @OrigemId,
                              @DestinoId, @Quantidade,
-                             @Observacao, @Utilizador, GETDATE())", conexao, transacao))
+                             @Observacao, @Utilizador, NOW())", conexao, transacao))
                     {
                         comando.Parameters.Add("@Tipo", MySqlDbType.VarChar, 20).Value = tipo;
                         comando.Parameters.Add("@ArtigoId", MySqlDbType.Int32).Value = artigoId;

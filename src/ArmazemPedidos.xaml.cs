@@ -105,7 +105,7 @@ namespace Transportadora_1
                     SELECT Id,
                            Codigo,
                            Nome,
-                           Codigo + ' - ' + Nome AS Descricao
+                           CONCAT(Codigo, ' - ', Nome) AS Descricao
                     FROM Armazens
                     WHERE Estado = 'Ativo'
                     ORDER BY Codigo, Nome", ligacao))
@@ -172,10 +172,11 @@ namespace Transportadora_1
                     LTRIM(RTRIM(C.Codigo)),
                     P.Numero,
                     H.Numero,
-                    UPPER(LTRIM(RTRIM(A.Codigo))) + '-' +
-                    UPPER(LTRIM(RTRIM(C.Codigo))) + '-' +
-                    RIGHT('00' + CONVERT(NVARCHAR(10), P.Numero), 2) + '-' +
-                    RIGHT('00' + CONVERT(NVARCHAR(10), H.Numero), 2),
+                    CONCAT(
+                    UPPER(LTRIM(RTRIM(A.Codigo))), '-',
+                    UPPER(LTRIM(RTRIM(C.Codigo))), '-',
+                    RIGHT(CONCAT('00', P.Numero), 2), '-',
+                    RIGHT(CONCAT('00', H.Numero), 2)),
                     NULL,
                     'Disponível'
                 FROM Armazens A
@@ -190,7 +191,7 @@ namespace Transportadora_1
                   (
                       SELECT 1
                       FROM ArmazemLocalizacoes L
-                      WHERE UPPER(LTRIM(RTRIM(CONVERT(NVARCHAR(50), L.Armazem)))) =
+                      WHERE UPPER(LTRIM(RTRIM(L.Armazem))) =
                             UPPER(LTRIM(RTRIM(A.Codigo)))
                         AND UPPER(LTRIM(RTRIM(L.Corredor))) =
                             UPPER(LTRIM(RTRIM(C.Codigo)))
@@ -230,15 +231,15 @@ namespace Transportadora_1
                         L.Altura,
                         CASE
                             WHEN L.Altura = 0 THEN '0 - Nível base'
-                            ELSE CONVERT(NVARCHAR(20), L.Altura)
+                            ELSE CAST(L.Altura AS CHAR)
                         END AS Descricao
                     FROM ArmazemLocalizacoes L
                     WHERE
                     (
-                        UPPER(LTRIM(RTRIM(CONVERT(NVARCHAR(50), L.Armazem)))) =
+                        UPPER(LTRIM(RTRIM(L.Armazem))) =
                             UPPER(LTRIM(RTRIM(@CodigoArmazem)))
                         OR UPPER(LTRIM(RTRIM(IFNULL(L.Codigo, '')))) LIKE
-                            UPPER(LTRIM(RTRIM(@CodigoArmazem))) + '-%'
+                            CONCAT(UPPER(LTRIM(RTRIM(@CodigoArmazem))), '-%')
                         OR EXISTS
                         (
                             SELECT 1
@@ -316,17 +317,17 @@ namespace Transportadora_1
                         Corredor,
                         Posicao,
                         Altura,
-                        Codigo +
-                            ' | Corredor ' + IFNULL(Corredor, '') +
-                            ' | Posição ' +
-                            RIGHT('00' + CONVERT(NVARCHAR(10), Posicao), 2) +
-                            ' | Altura ' + CONVERT(NVARCHAR(10), Altura) +
+                        CONCAT(Codigo,
+                            ' | Corredor ', IFNULL(Corredor, ''),
+                            ' | Posição ',
+                            RIGHT(CONCAT('00', Posicao), 2),
+                            ' | Altura ', Altura,
                             CASE
                                 WHEN IFNULL(Descricao, '') = '' THEN ''
-                                ELSE ' - ' + Descricao
-                            END AS Descricao
+                                ELSE CONCAT(' - ', Descricao)
+                            END) AS Descricao
                     FROM ArmazemLocalizacoes
-                    WHERE UPPER(LTRIM(RTRIM(CONVERT(NVARCHAR(50), Armazem)))) =
+                    WHERE UPPER(LTRIM(RTRIM(Armazem))) =
                           UPPER(LTRIM(RTRIM(@CodigoArmazem)))
                       AND Altura = @Altura
                       AND UPPER(IFNULL(Estado, '')) NOT IN ('INATIVA','INATIVO')
@@ -705,16 +706,16 @@ namespace Transportadora_1
                     INNER JOIN ArmazemLocalizacoes L
                         ON L.Id = PAL.LocalizacaoId
                     WHERE @Pesquisa = ''
-                       OR CAST(PAL.PedidoId AS NVARCHAR(20))
-                            LIKE '%' + @Pesquisa + '%'
+                       OR CAST(PAL.PedidoId AS CHAR)
+                            LIKE CONCAT('%', @Pesquisa, '%')
                        OR IFNULL(P.DestinatarioTRK, '')
-                            LIKE '%' + @Pesquisa + '%'
+                            LIKE CONCAT('%', @Pesquisa, '%')
                        OR IFNULL(C.Nome, '')
-                            LIKE '%' + @Pesquisa + '%'
+                            LIKE CONCAT('%', @Pesquisa, '%')
                        OR IFNULL(P.NomeDestinatario, '')
-                            LIKE '%' + @Pesquisa + '%'
+                            LIKE CONCAT('%', @Pesquisa, '%')
                        OR IFNULL(L.Codigo, '')
-                            LIKE '%' + @Pesquisa + '%'
+                            LIKE CONCAT('%', @Pesquisa, '%')
                     ORDER BY PAL.DataAtualizacao DESC,
                              PAL.PedidoId DESC,
                              L.Codigo", ligacao))
@@ -784,7 +785,7 @@ namespace Transportadora_1
                 using (MySqlConnection ligacao = Conexao.Abrir())
                 using (MySqlCommand comando =
                     new MySqlCommand(@"
-                    SELECT TOP 1
+                    SELECT
                         P.Id,
                         P.ClienteId,
                         LTRIM(RTRIM(IFNULL(P.NumeroGuia, ''))) AS NumeroGuia,
@@ -821,7 +822,7 @@ namespace Transportadora_1
                                 OR
                                 (
                                     LTRIM(RTRIM(IFNULL(P.NumeroGuia, ''))) <> ''
-                                    AND CHARINDEX(
+                                    AND LOCATE(
                                         UPPER(LTRIM(RTRIM(P.NumeroGuia))),
                                         UPPER(@Pesquisa)
                                     ) > 0
@@ -829,7 +830,7 @@ namespace Transportadora_1
                                 OR
                                 (
                                     LTRIM(RTRIM(IFNULL(P.DestinatarioTRK, ''))) <> ''
-                                    AND CHARINDEX(
+                                    AND LOCATE(
                                         UPPER(LTRIM(RTRIM(P.DestinatarioTRK))),
                                         UPPER(@Pesquisa)
                                     ) > 0
@@ -837,16 +838,16 @@ namespace Transportadora_1
                                 OR
                                 (
                                     LTRIM(RTRIM(IFNULL(C.TRK, ''))) <> ''
-                                    AND CHARINDEX(
+                                    AND LOCATE(
                                         UPPER(LTRIM(RTRIM(C.TRK))),
                                         UPPER(@Pesquisa)
                                     ) > 0
                                 )
                                 OR
                                 (
-                                    LEN(@Pesquisa) >= 20
+                                    CHAR_LENGTH(@Pesquisa) >= 20
                                     AND LTRIM(RTRIM(IFNULL(C.Nome, ''))) <> ''
-                                    AND CHARINDEX(
+                                    AND LOCATE(
                                         UPPER(LTRIM(RTRIM(C.Nome))),
                                         UPPER(@Pesquisa)
                                     ) > 0
@@ -856,23 +857,24 @@ namespace Transportadora_1
                     ORDER BY
                         CASE
                             WHEN LTRIM(RTRIM(IFNULL(P.NumeroGuia, ''))) <> ''
-                                 AND CHARINDEX(
+                                 AND LOCATE(
                                      UPPER(LTRIM(RTRIM(P.NumeroGuia))),
                                      UPPER(@Pesquisa)
                                  ) > 0 THEN 0
                             WHEN LTRIM(RTRIM(IFNULL(P.DestinatarioTRK, ''))) <> ''
-                                 AND CHARINDEX(
+                                 AND LOCATE(
                                      UPPER(LTRIM(RTRIM(P.DestinatarioTRK))),
                                      UPPER(@Pesquisa)
                                  ) > 0 THEN 1
                             WHEN LTRIM(RTRIM(IFNULL(C.TRK, ''))) <> ''
-                                 AND CHARINDEX(
+                                 AND LOCATE(
                                      UPPER(LTRIM(RTRIM(C.TRK))),
                                      UPPER(@Pesquisa)
                                  ) > 0 THEN 2
                             ELSE 3
                         END,
-                        P.Id DESC", ligacao))
+                        P.Id DESC
+                    LIMIT 1", ligacao))
                 {
                     comando.Parameters.Add("@PorId", MySqlDbType.Bit).Value =
                         pesquisaPorIdExato;
@@ -1110,46 +1112,36 @@ namespace Transportadora_1
         {
             using (MySqlCommand comando =
                 new MySqlCommand(@"
-                DECLARE @LocalizacaoId INT;
-
-                SELECT TOP 1 @LocalizacaoId = LocalizacaoId
-                FROM PedidoArmazemLocalizacoes
-                WHERE PedidoId = @PedidoId
-                ORDER BY DataAtualizacao DESC, Id DESC;
-
-                IF EXISTS
-                    (SELECT 1 FROM PedidoArmazem WHERE PedidoId = @PedidoId)
-                BEGIN
-                    UPDATE PedidoArmazem
-                    SET LocalizacaoId = @LocalizacaoId,
-                        Estado = CASE
-                                     WHEN @LocalizacaoId IS NULL
-                                         THEN 'Fora do armazém'
-                                     ELSE 'Em armazém'
-                                 END,
-                        DataAtualizacao = GETDATE(),
-                        UtilizadorAtualizacao = @Utilizador
-                    WHERE PedidoId = @PedidoId;
-                END
-                ELSE
-                BEGIN
-                    INSERT INTO PedidoArmazem
+                INSERT INTO PedidoArmazem
+                (
+                    PedidoId, LocalizacaoId, Estado,
+                    DataEntrada, DataAtualizacao,
+                    UtilizadorAtualizacao
+                )
+                SELECT
+                    @PedidoId, U.LocalizacaoId,
+                    CASE
+                        WHEN U.LocalizacaoId IS NULL
+                            THEN 'Fora do armazém'
+                        ELSE 'Em armazém'
+                    END,
+                    NOW(), NOW(), @Utilizador
+                FROM
+                (
+                    SELECT
                     (
-                        PedidoId, LocalizacaoId, Estado,
-                        DataEntrada, DataAtualizacao,
-                        UtilizadorAtualizacao
-                    )
-                    VALUES
-                    (
-                        @PedidoId, @LocalizacaoId,
-                        CASE
-                            WHEN @LocalizacaoId IS NULL
-                                THEN 'Fora do armazém'
-                            ELSE 'Em armazém'
-                        END,
-                        GETDATE(), GETDATE(), @Utilizador
-                    );
-                END", conexao, transacao))
+                        SELECT LocalizacaoId
+                        FROM PedidoArmazemLocalizacoes
+                        WHERE PedidoId = @PedidoId
+                        ORDER BY DataAtualizacao DESC, Id DESC
+                        LIMIT 1
+                    ) AS LocalizacaoId
+                ) U
+                ON DUPLICATE KEY UPDATE
+                    LocalizacaoId = VALUES(LocalizacaoId),
+                    Estado = VALUES(Estado),
+                    DataAtualizacao = NOW(),
+                    UtilizadorAtualizacao = VALUES(UtilizadorAtualizacao)", conexao, transacao))
             {
                 comando.Parameters.Add("@PedidoId", MySqlDbType.Int32).Value =
                     pedidoId;
@@ -1389,8 +1381,8 @@ private void RegistarMovimentoPedidoArmazem(string tipo)
                             VALUES
                             (
                                 @PedidoId, @DestinoId,
-                                @Quantidade, GETDATE(),
-                                GETDATE(), @Utilizador
+                                @Quantidade, NOW(),
+                                NOW(), @Utilizador
                             )",
                         conexao, transacao))
                 {
@@ -1430,7 +1422,7 @@ private void RegistarMovimentoPedidoArmazem(string tipo)
                     new MySqlCommand(@"
                             UPDATE PedidoArmazemLocalizacoes
                             SET LocalizacaoId = @DestinoId,
-                                DataAtualizacao = GETDATE(),
+                                DataAtualizacao = NOW(),
                                 UtilizadorAtualizacao = @Utilizador
                             WHERE Id = @Id
                               AND PedidoId = @PedidoId",
@@ -1504,7 +1496,7 @@ private void RegistarMovimentoPedidoArmazem(string tipo)
                         (
                             @PedidoId, @Tipo,
                             @OrigemId, @DestinoId,
-                            GETDATE(), @Utilizador,
+                            NOW(), @Utilizador,
                             @Observacoes
                         )",
                     conexao, transacao))
@@ -1656,8 +1648,8 @@ private void RegistarMovimentoPedidoArmazem(string tipo)
                         VALUES
                         (
                             @PedidoId, @LocalizacaoId,
-                            @Quantidade, GETDATE(),
-                            GETDATE(), @Utilizador
+                            @Quantidade, NOW(),
+                            NOW(), @Utilizador
                         )",
                             conexao,
                             transacao))
@@ -1705,7 +1697,7 @@ private void RegistarMovimentoPedidoArmazem(string tipo)
                         (
                             @PedidoId, 'Praia',
                             NULL, @DestinoId,
-                            GETDATE(), @Utilizador,
+                            NOW(), @Utilizador,
                             @Observacoes
                         )",
                             conexao,

@@ -190,8 +190,8 @@ namespace Transportadora_1
                         IFNULL(p.DestinatarioTRK, '') AS TRK,
                         IFNULL(c.Nome, '') AS Cliente,
                         IFNULL(p.NomeDestinatario, '') AS NomeDestinatario
-                    FROM dbo.Pedidos p
-                    LEFT JOIN dbo.Clientes c
+                    FROM Pedidos p
+                    LEFT JOIN Clientes c
                         ON c.Id = p.ClienteId
                     WHERE
                         IFNULL(p.Estado, '') NOT IN
@@ -199,8 +199,8 @@ namespace Transportadora_1
                         AND NOT EXISTS
                         (
                             SELECT 1
-                            FROM dbo.RotaPedidos rp
-                            INNER JOIN dbo.Rotas r
+                            FROM RotaPedidos rp
+                            INNER JOIN Rotas r
                                 ON r.Id = rp.RotaId
                             WHERE rp.PedidoId = p.Id
                               AND IFNULL(r.Estado, '') IN
@@ -600,36 +600,18 @@ namespace Transportadora_1
                         foreach (var pedido in selecionados)
                         {
                             using (MySqlCommand command = new MySqlCommand(@"
-                                    IF COL_LENGTH(
-                                        'dbo.RotaPedidos',
-                                        'Ordem') IS NULL
-                                    BEGIN
-                                        INSERT INTO RotaPedidos
-                                        (
-                                            RotaId,
-                                            PedidoId
-                                        )
-                                        VALUES
-                                        (
-                                            @RotaId,
-                                            @PedidoId
-                                        );
-                                    END
-                                    ELSE
-                                    BEGIN
-                                        INSERT INTO RotaPedidos
-                                        (
-                                            RotaId,
-                                            PedidoId,
-                                            Ordem
-                                        )
-                                        VALUES
-                                        (
-                                            @RotaId,
-                                            @PedidoId,
-                                            @Ordem
-                                        );
-                                    END;",
+                                    INSERT INTO RotaPedidos
+                                    (
+                                        RotaId,
+                                        PedidoId,
+                                        Ordem
+                                    )
+                                    VALUES
+                                    (
+                                        @RotaId,
+                                        @PedidoId,
+                                        @Ordem
+                                    );",
                                 connection,
                                 transaction))
                             {
@@ -757,7 +739,7 @@ namespace Transportadora_1
             int pedidoId)
         {
             using (MySqlCommand command = new MySqlCommand(@"
-                UPDATE dbo.Pedidos
+                UPDATE Pedidos
                 SET Estado = @Estado
                 WHERE Id = @PedidoId;",
                 conexao,

@@ -32,7 +32,7 @@ namespace Transportadora_1
             string sql = @"
                     SELECT 
                         Id,
-                        Placa + ' - ' + Marca + ' ' + Modelo AS Veiculo
+                        CONCAT(Placa, ' - ', Marca, ' ', Modelo) AS Veiculo
                     FROM Veiculos
                     ORDER BY Placa";
             MySqlDataAdapter adapter =
@@ -241,7 +241,6 @@ namespace Transportadora_1
                             ValorInspecao,
                             Observacoes
                         )
-                        OUTPUT INSERTED.Id
                         VALUES
                         (
                             @VeiculoId,
@@ -250,7 +249,9 @@ namespace Transportadora_1
                             @Resultado,
                             @ValorInspecao,
                             @Observacoes
-                        )";
+                        );
+
+                        SELECT LAST_INSERT_ID();";
                 MySqlCommand comando =
                     new MySqlCommand(
                         sql,
@@ -1360,49 +1361,36 @@ namespace Transportadora_1
             // RotaId is forced to NULL in both branches, so an inspection expense is never tied to
             // a route.
             string sql = @"
-                IF EXISTS
+                INSERT INTO Financeiro
                 (
-                    SELECT 1
-                    FROM dbo.Financeiro
-                    WHERE InspecaoVeiculoId = @InspecaoId
+                    Tipo,
+                    Descricao,
+                    Valor,
+                    DataLancamento,
+                    Categoria,
+                    Origem,
+                    RotaId,
+                    InspecaoVeiculoId
                 )
-                BEGIN
-                    UPDATE dbo.Financeiro
-                    SET
-                        Tipo = N'Despesa',
-                        Descricao = @Descricao,
-                        Valor = @Valor,
-                        DataLancamento = @Data,
-                        Categoria = N'Inspeção de Veículo',
-                        Origem = N'Veículos',
-                        RotaId = NULL
-                    WHERE InspecaoVeiculoId = @InspecaoId;
-                END
-                ELSE
-                BEGIN
-                    INSERT INTO dbo.Financeiro
-                    (
-                        Tipo,
-                        Descricao,
-                        Valor,
-                        DataLancamento,
-                        Categoria,
-                        Origem,
-                        RotaId,
-                        InspecaoVeiculoId
-                    )
-                    VALUES
-                    (
-                        N'Despesa',
-                        @Descricao,
-                        @Valor,
-                        @Data,
-                        N'Inspeção de Veículo',
-                        N'Veículos',
-                        NULL,
-                        @InspecaoId
-                    );
-                END";
+                VALUES
+                (
+                    N'Despesa',
+                    @Descricao,
+                    @Valor,
+                    @Data,
+                    N'Inspeção de Veículo',
+                    N'Veículos',
+                    NULL,
+                    @InspecaoId
+                )
+                ON DUPLICATE KEY UPDATE
+                    Tipo = N'Despesa',
+                    Descricao = @Descricao,
+                    Valor = @Valor,
+                    DataLancamento = @Data,
+                    Categoria = N'Inspeção de Veículo',
+                    Origem = N'Veículos',
+                    RotaId = NULL";
 
             using MySqlCommand comando =
                 new MySqlCommand(sql, conexao, transacao);
@@ -1447,7 +1435,7 @@ namespace Transportadora_1
             int inspecaoId)
         {
             string sql = @"
-                DELETE FROM dbo.Financeiro
+                DELETE FROM Financeiro
                 WHERE InspecaoVeiculoId = @InspecaoId;";
 
             using MySqlCommand comando =

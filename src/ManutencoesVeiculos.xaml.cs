@@ -24,7 +24,7 @@ namespace Transportadora_1
         {
             using (MySqlConnection con = Conexao.Abrir())
             {
-                string sql = @"SELECT Id, Placa + ' - ' + Marca + ' ' + Modelo AS Veiculo FROM Veiculos ORDER BY Placa";
+                string sql = @"SELECT Id, CONCAT(Placa, ' - ', Marca, ' ', Modelo) AS Veiculo FROM Veiculos ORDER BY Placa";
 
                 MySqlDataAdapter da = new MySqlDataAdapter(sql, con);
 
@@ -156,9 +156,9 @@ namespace Transportadora_1
                     string sql = @"
                         INSERT INTO ManutencoesVeiculos
                         (VeiculoId, DataManutencao, Tipo, Quilometragem, Custo, ProximaManutencao, Observacoes)
-                        OUTPUT INSERTED.Id
                         VALUES
-                        (@VeiculoId, @DataManutencao, @Tipo, @Quilometragem, @Custo, @ProximaManutencao, @Observacoes)";
+                        (@VeiculoId, @DataManutencao, @Tipo, @Quilometragem, @Custo, @ProximaManutencao, @Observacoes);
+                        SELECT LAST_INSERT_ID();";
 
                     MySqlCommand cmd = new MySqlCommand(sql, con, transacao);
 
@@ -556,49 +556,36 @@ namespace Transportadora_1
         private void CriarOuAtualizarLancamentoFinanceiro(MySqlConnection conexao, MySqlTransaction transacao, int manutencaoId, string veiculo, string tipoManutencao, decimal custo, DateTime data)
         {
             string sql = @"
-                IF EXISTS
+                INSERT INTO Financeiro
                 (
-                    SELECT 1
-                    FROM dbo.Financeiro
-                    WHERE ManutencaoVeiculoId = @ManutencaoId
+                    Tipo,
+                    Descricao,
+                    Valor,
+                    DataLancamento,
+                    Categoria,
+                    Origem,
+                    RotaId,
+                    ManutencaoVeiculoId
                 )
-                BEGIN
-                    UPDATE dbo.Financeiro
-                    SET
-                        Tipo = N'Despesa',
-                        Descricao = @Descricao,
-                        Valor = @Valor,
-                        DataLancamento = @Data,
-                        Categoria = N'Manutenção de Veículo',
-                        Origem = N'Veículos',
-                        RotaId = NULL
-                    WHERE ManutencaoVeiculoId = @ManutencaoId;
-                END
-                ELSE
-                BEGIN
-                    INSERT INTO dbo.Financeiro
-                    (
-                        Tipo,
-                        Descricao,
-                        Valor,
-                        DataLancamento,
-                        Categoria,
-                        Origem,
-                        RotaId,
-                        ManutencaoVeiculoId
-                    )
-                    VALUES
-                    (
-                        N'Despesa',
-                        @Descricao,
-                        @Valor,
-                        @Data,
-                        N'Manutenção de Veículo',
-                        N'Veículos',
-                        NULL,
-                        @ManutencaoId
-                    );
-                END";
+                VALUES
+                (
+                    N'Despesa',
+                    @Descricao,
+                    @Valor,
+                    @Data,
+                    N'Manutenção de Veículo',
+                    N'Veículos',
+                    NULL,
+                    @ManutencaoId
+                )
+                ON DUPLICATE KEY UPDATE
+                    Tipo = N'Despesa',
+                    Descricao = @Descricao,
+                    Valor = @Valor,
+                    DataLancamento = @Data,
+                    Categoria = N'Manutenção de Veículo',
+                    Origem = N'Veículos',
+                    RotaId = NULL";
 
             using (MySqlCommand cmd = new MySqlCommand(sql, conexao, transacao))
             {
@@ -636,7 +623,7 @@ namespace Transportadora_1
         private void EliminarLancamentoFinanceiro(MySqlConnection conexao, MySqlTransaction transacao, int manutencaoId)
         {
             string sql = @"
-                DELETE FROM dbo.Financeiro
+                DELETE FROM Financeiro
                 WHERE ManutencaoVeiculoId = @ManutencaoId;";
 
             using (MySqlCommand cmd = new MySqlCommand(sql, conexao, transacao))

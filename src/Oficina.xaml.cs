@@ -1521,7 +1521,7 @@ namespace Transportadora_1
                     {
                         string sqlVerificar = @"
                         SELECT COUNT(*)
-                        FROM dbo.Financeiro
+                        FROM Financeiro
                         WHERE OficinaManutencaoId = @ManutencaoId;";
 
                         using (MySqlCommand commandVerificar =
@@ -1557,7 +1557,7 @@ namespace Transportadora_1
                         }
 
                         string sqlInserir = @"
-                        INSERT INTO dbo.Financeiro
+                        INSERT INTO Financeiro
                         (
                             Tipo,
                             Descricao,
@@ -1573,7 +1573,7 @@ namespace Transportadora_1
                             N'Receita',
                             @Descricao,
                             @Valor,
-                            CONVERT(date, GETDATE()),
+                            CURDATE(),
                             N'Manutenção/Reparação',
                             N'Oficina',
                             NULL,
@@ -1622,10 +1622,10 @@ namespace Transportadora_1
                         }
 
                         string sqlAtualizar = @"
-                        UPDATE dbo.OficinaManutencoes
+                        UPDATE OficinaManutencoes
                         SET
                             Faturada = 1,
-                            DataFaturacao = GETDATE()
+                            DataFaturacao = NOW()
                         WHERE Id = @Id;";
 
                         using (MySqlCommand commandAtualizar =

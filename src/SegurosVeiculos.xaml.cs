@@ -32,7 +32,7 @@ namespace Transportadora_1
                 string sql = @"
                     SELECT
                         Id,
-                        Placa + ' - ' + Marca + ' ' + Modelo AS Veiculo
+                        CONCAT(Placa, ' - ', Marca, ' ', Modelo) AS Veiculo
                     FROM Veiculos
                     ORDER BY Placa";
 
@@ -257,7 +257,6 @@ namespace Transportadora_1
                         ValorAnual,
                         Observacoes
                     )
-                    OUTPUT INSERTED.Id
                     VALUES
                     (
                         @VeiculoId,
@@ -267,7 +266,9 @@ namespace Transportadora_1
                         @DataValidade,
                         @ValorAnual,
                         @Observacoes
-                    )";
+                    );
+
+                    SELECT LAST_INSERT_ID();";
 
                     MySqlCommand comando = new MySqlCommand(sql, conexao, transacao);
 
@@ -622,25 +623,18 @@ namespace Transportadora_1
         private void CriarOuAtualizarLancamentoFinanceiro(MySqlConnection conexao, MySqlTransaction transacao, int seguroId, string veiculo, string companhia, string numeroApolice, decimal valor, DateTime data)
         {
             const string sql = @"
-                IF EXISTS (SELECT 1 FROM dbo.Financeiro WHERE SeguroVeiculoId=@SeguroId)
-                BEGIN
-                    UPDATE dbo.Financeiro
-                    SET Tipo=N'Despesa',
-                        Descricao=@Descricao,
-                        Valor=@Valor,
-                        DataLancamento=@Data,
-                        Categoria=N'Seguro de Veículo',
-                        Origem=N'Veículos',
-                        RotaId=NULL
-                    WHERE SeguroVeiculoId=@SeguroId;
-                END
-                ELSE
-                BEGIN
-                    INSERT INTO dbo.Financeiro
-                    (Tipo,Descricao,Valor,DataLancamento,Categoria,Origem,RotaId,SeguroVeiculoId)
-                    VALUES
-                    (N'Despesa',@Descricao,@Valor,@Data,N'Seguro de Veículo',N'Veículos',NULL,@SeguroId);
-                END";
+                INSERT INTO Financeiro
+                (Tipo,Descricao,Valor,DataLancamento,Categoria,Origem,RotaId,SeguroVeiculoId)
+                VALUES
+                (N'Despesa',@Descricao,@Valor,@Data,N'Seguro de Veículo',N'Veículos',NULL,@SeguroId)
+                ON DUPLICATE KEY UPDATE
+                    Tipo=N'Despesa',
+                    Descricao=@Descricao,
+                    Valor=@Valor,
+                    DataLancamento=@Data,
+                    Categoria=N'Seguro de Veículo',
+                    Origem=N'Veículos',
+                    RotaId=NULL";
 
             using (MySqlCommand comando = new MySqlCommand(sql, conexao, transacao))
             {
@@ -666,7 +660,7 @@ namespace Transportadora_1
         /// </summary>
         private void EliminarLancamentoFinanceiro(MySqlConnection conexao, MySqlTransaction transacao, int seguroId)
         {
-            const string sql = @"DELETE FROM dbo.Financeiro WHERE SeguroVeiculoId=@SeguroId;";
+            const string sql = @"DELETE FROM Financeiro WHERE SeguroVeiculoId=@SeguroId;";
 
             using (MySqlCommand comando = new MySqlCommand(sql, conexao, transacao))
             {

@@ -1220,7 +1220,7 @@ namespace Transportadora_1
         {
             // The table name becomes part of the SQL text because a parameter can carry only a
             // value. Every caller shown passes a literal name.
-            MySqlCommand cmd = new MySqlCommand("SELECT COUNT(*) FROM " + tabela, conexao);
+            MySqlCommand cmd = new MySqlCommand($"SELECT COUNT(*) FROM {tabela}", conexao);
             return Convert.ToInt32(cmd.ExecuteScalar());
         }
 
