@@ -418,3 +418,59 @@ CREATE TABLE PedidoArmazemMovimentos (
     Observacoes VARCHAR(500) NULL,
     KEY IX_PedidoArmazemMovimentos_PedidoId (PedidoId)
 ) DEFAULT CHARSET = utf8mb4;
+
+-- Users: the password is kept only as its SHA-256 hash (lower-case hex); one flag per permission
+-- of Sessao. Perfil is 'Administrador' or 'Utilizador'.
+
+CREATE TABLE Usuarios (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    Nome VARCHAR(150) NOT NULL,
+    Utilizador VARCHAR(50) NOT NULL,
+    SenhaHash CHAR(64) NOT NULL,
+    Perfil VARCHAR(20) NOT NULL DEFAULT 'Utilizador',
+    Ativo BOOLEAN NOT NULL DEFAULT TRUE,
+    PermClientes BOOLEAN NOT NULL DEFAULT FALSE,
+    PermPedidos BOOLEAN NOT NULL DEFAULT FALSE,
+    PermMotoristas BOOLEAN NOT NULL DEFAULT FALSE,
+    PermVeiculos BOOLEAN NOT NULL DEFAULT FALSE,
+    PermOficina BOOLEAN NOT NULL DEFAULT FALSE,
+    PermRotas BOOLEAN NOT NULL DEFAULT FALSE,
+    PermFretes BOOLEAN NOT NULL DEFAULT FALSE,
+    PermFinanceiro BOOLEAN NOT NULL DEFAULT FALSE,
+    PermRelatorios BOOLEAN NOT NULL DEFAULT FALSE,
+    PermBackup BOOLEAN NOT NULL DEFAULT FALSE,
+    PermUsuarios BOOLEAN NOT NULL DEFAULT FALSE,
+    PermClientesEditar BOOLEAN NOT NULL DEFAULT FALSE,
+    PermClientesEliminar BOOLEAN NOT NULL DEFAULT FALSE,
+    PermPedidosCriar BOOLEAN NOT NULL DEFAULT FALSE,
+    PermPedidosEditar BOOLEAN NOT NULL DEFAULT FALSE,
+    PermPedidosEliminar BOOLEAN NOT NULL DEFAULT FALSE,
+    PermMercadoriasAlterar BOOLEAN NOT NULL DEFAULT FALSE,
+    PermTarifasEditar BOOLEAN NOT NULL DEFAULT FALSE,
+    PermRotasCriar BOOLEAN NOT NULL DEFAULT FALSE,
+    PermRotasEditar BOOLEAN NOT NULL DEFAULT FALSE,
+    PermMotoristasEditar BOOLEAN NOT NULL DEFAULT FALSE,
+    PermVeiculosEditar BOOLEAN NOT NULL DEFAULT FALSE,
+    PermArmazem BOOLEAN NOT NULL DEFAULT FALSE,
+    PermArmazemEstrutura BOOLEAN NOT NULL DEFAULT FALSE,
+    PermArmazemStock BOOLEAN NOT NULL DEFAULT FALSE,
+    PermArmazemMovimentos BOOLEAN NOT NULL DEFAULT FALSE,
+    PermArmazemInventario BOOLEAN NOT NULL DEFAULT FALSE,
+    PermArmazemRelatorios BOOLEAN NOT NULL DEFAULT FALSE,
+    UNIQUE KEY UQ_Usuarios_Utilizador (Utilizador)
+) DEFAULT CHARSET = utf8mb4;
+
+-- The first administrator: user admin, password admin (change it after the first login).
+INSERT INTO Usuarios (
+    Nome, Utilizador, SenhaHash, Perfil, Ativo, PermClientes, PermPedidos, PermMotoristas,
+    PermVeiculos, PermOficina, PermRotas, PermFretes, PermFinanceiro, PermRelatorios,
+    PermBackup, PermUsuarios, PermClientesEditar, PermClientesEliminar, PermPedidosCriar,
+    PermPedidosEditar, PermPedidosEliminar, PermMercadoriasAlterar, PermTarifasEditar,
+    PermRotasCriar, PermRotasEditar, PermMotoristasEditar, PermVeiculosEditar, PermArmazem,
+    PermArmazemEstrutura, PermArmazemStock, PermArmazemMovimentos, PermArmazemInventario,
+    PermArmazemRelatorios
+) VALUES (
+    'Administrador', 'admin', SHA2('admin', 256), 'Administrador', TRUE, TRUE, TRUE, TRUE, TRUE,
+    TRUE, TRUE, TRUE, TRUE, TRUE, TRUE, TRUE, TRUE, TRUE, TRUE, TRUE, TRUE, TRUE, TRUE, TRUE,
+    TRUE, TRUE, TRUE, TRUE, TRUE, TRUE, TRUE, TRUE, TRUE
+);
