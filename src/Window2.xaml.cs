@@ -134,6 +134,9 @@ namespace Transportadora_1
             btnRotas.Visibility =
                 Sessao.PermRotas ? Visibility.Visible : Visibility.Collapsed;
 
+            btnFretes.Visibility =
+                Sessao.PermFretes ? Visibility.Visible : Visibility.Collapsed;
+
             btnFinanceiro.Visibility =
                 Sessao.PermFinanceiro ? Visibility.Visible : Visibility.Collapsed;
 
@@ -320,6 +323,15 @@ namespace Transportadora_1
 
             AuditoriaService.Registar("Rotas", "ABRIR", "Abriu o módulo de Rotas.");
             AbrirOuAtivarJanela(() => new Rotas());
+        }
+
+        private void btnFretes_Click(object sender, RoutedEventArgs e)
+        {
+            if (!Permissao.Verificar(Sessao.PermFretes, "Fretes"))
+                return;
+
+            AuditoriaService.Registar("Fretes", "ABRIR", "Abriu o módulo de Fretes.");
+            AbrirOuAtivarJanela(() => new Fretes());
         }
 
         private void btnFinanceiro_Click(object sender, RoutedEventArgs e)
