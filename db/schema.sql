@@ -370,7 +370,8 @@ CREATE TABLE StockLocalizacoes (
     Quantidade DECIMAL(18,3) NOT NULL DEFAULT 0,
     StockMinimo DECIMAL(18,3) NOT NULL DEFAULT 0,
     DataAtualizacao DATETIME NULL,
-    UNIQUE KEY UQ_StockLocalizacoes_Artigo_Localizacao (ArtigoId, LocalizacaoId)
+    UNIQUE KEY UQ_StockLocalizacoes_Artigo_Localizacao (ArtigoId, LocalizacaoId),
+    CONSTRAINT FK_StockLocalizacoes_Localizacoes FOREIGN KEY (LocalizacaoId) REFERENCES ArmazemLocalizacoes (Id)
 ) DEFAULT CHARSET = utf8mb4;
 
 CREATE TABLE MovimentosStock (
@@ -404,7 +405,8 @@ CREATE TABLE PedidoArmazemLocalizacoes (
     DataEntrada DATETIME NULL,
     DataAtualizacao DATETIME NULL,
     UtilizadorAtualizacao VARCHAR(150) NULL,
-    KEY IX_PedidoArmazemLocalizacoes_PedidoId (PedidoId)
+    KEY IX_PedidoArmazemLocalizacoes_PedidoId (PedidoId),
+    CONSTRAINT FK_PedidoArmazemLocalizacoes_Localizacoes FOREIGN KEY (LocalizacaoId) REFERENCES ArmazemLocalizacoes (Id)
 ) DEFAULT CHARSET = utf8mb4;
 
 CREATE TABLE PedidoArmazemMovimentos (

@@ -981,15 +981,29 @@ namespace Transportadora_1
                 }
 
                 // The grid is filtered by the order id as text, so it uses the same substring
-                // match as a typed search.
+                // match as a typed search and can also list other orders (5 also finds 15).
                 CarregarPedidosArmazem(pedidoArmazemSelecionadoId.ToString());
                 CarregarHistoricoPedidoArmazem(pedidoArmazemSelecionadoId);
 
                 DataView vistaPedidosArmazem =
                     gridPedidosArmazem.ItemsSource as DataView;
 
-                if (vistaPedidosArmazem == null ||
-                    vistaPedidosArmazem.Count == 0)
+                // The first row of the order that was found: its most recent placement.
+                DataRowView linhaPedido = null;
+
+                if (vistaPedidosArmazem != null)
+                {
+                    foreach (DataRowView linha in vistaPedidosArmazem)
+                    {
+                        if (Convert.ToInt32(linha["PedidoId"]) == pedidoArmazemSelecionadoId)
+                        {
+                            linhaPedido = linha;
+                            break;
+                        }
+                    }
+                }
+
+                if (linhaPedido == null)
                 {
                     txtPedidoArmazemLocalAtual.Text =
                         "Estado logístico: ainda sem localização no armazém. " +
@@ -997,9 +1011,9 @@ namespace Transportadora_1
                 }
                 else
                 {
-                    // Selecting the first row raises the grid's SelectionChanged event. That sets
+                    // Selecting the order's row raises the grid's SelectionChanged event. That sets
                     // the placement id and the volumes field, and it can rewrite the search box.
-                    gridPedidosArmazem.SelectedIndex = 0;
+                    gridPedidosArmazem.SelectedItem = linhaPedido;
 
                     if (gridPedidosArmazem.SelectedItem != null)
                     {
