@@ -189,7 +189,14 @@ namespace Transportadora_1
                         p.*,
                         IFNULL(p.DestinatarioTRK, '') AS TRK,
                         IFNULL(c.Nome, '') AS Cliente,
-                        IFNULL(p.NomeDestinatario, '') AS NomeDestinatario
+                        IFNULL(p.NomeDestinatario, '') AS NomeDestinatario,
+                        IFNULL((SELECT SUM(pm.Peso) FROM PedidoMercadorias pm
+                                WHERE pm.PedidoId = p.Id), 0) AS Peso,
+                        IFNULL((SELECT SUM(pm.Volume) FROM PedidoMercadorias pm
+                                WHERE pm.PedidoId = p.Id), 0) AS Volume,
+                        IFNULL((SELECT GROUP_CONCAT(pm.Descricao ORDER BY pm.Id SEPARATOR ', ')
+                                FROM PedidoMercadorias pm
+                                WHERE pm.PedidoId = p.Id), '') AS Mercadorias
                     FROM Pedidos p
                     LEFT JOIN Clientes c
                         ON c.Id = p.ClienteId

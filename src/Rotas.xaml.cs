@@ -326,7 +326,8 @@ namespace Transportadora_1
    FROM RotaPedidos rp INNER JOIN Pedidos p ON p.Id=rp.PedidoId
    LEFT JOIN Clientes c ON c.Id=p.ClienteId
    WHERE rp.RotaId=r.Id AND IFNULL(c.TRK,'')<>''),'') AS TRK,
- r.DataRota,r.Estado,r.Valor,r.Observacoes
+ r.DataRota,r.Estado,r.Valor,r.Observacoes,
+ r.Origem,r.Destino,r.Distancia,r.TempoEstimado
 FROM Rotas r
 LEFT JOIN Motoristas m ON m.Id=r.MotoristaId
 LEFT JOIN Motoristas a ON a.Id=r.AjudanteId
@@ -410,9 +411,10 @@ ORDER BY r.Id DESC;";
         /// control. valor stays 0 when the field is blank; callers test the text again and store
         /// NULL rather than 0.
         /// </summary>
-        private bool ValidarFormulario(out decimal valor)
+        private bool ValidarFormulario(out decimal valor, out decimal? distancia)
         {
             valor = 0;
+            distancia = null;
 
             if (cmbMotorista.SelectedValue == null)
             {
@@ -477,6 +479,23 @@ ORDER BY r.Id DESC;";
                 return false;
             }
 
+            // A blank distance is stored as NULL; otherwise it is read like the value.
+            if (!string.IsNullOrWhiteSpace(txtDistancia.Text))
+            {
+                if (!decimal.TryParse(
+                        txtDistancia.Text.Trim(),
+                        NumberStyles.Number,
+                        CultureInfo.CurrentCulture,
+                        out decimal distanciaLida))
+                {
+                    MessageBox.Show("Digite uma distância válida.");
+                    txtDistancia.Focus();
+                    return false;
+                }
+
+                distancia = distanciaLida;
+            }
+
             return true;
         }
 
@@ -494,11 +513,28 @@ ORDER BY r.Id DESC;";
             return cmbEstado.Text.Trim();
         }
 
+        /// <summary>
+        /// Origin, destination, distance and estimated time of the route, as RelatorioRotas and
+        /// Fretes read them; blank fields are stored as NULL.
+        /// </summary>
+        private void AdicionarParametrosPercurso(MySqlCommand cmd, decimal? distancia)
+        {
+            cmd.Parameters.Add("@Origem", MySqlDbType.VarChar, 150).Value =
+                string.IsNullOrWhiteSpace(txtOrigem.Text) ? (object)DBNull.Value : txtOrigem.Text.Trim();
+            cmd.Parameters.Add("@Destino", MySqlDbType.VarChar, 150).Value =
+                string.IsNullOrWhiteSpace(txtDestino.Text) ? (object)DBNull.Value : txtDestino.Text.Trim();
+            cmd.Parameters.Add("@Distancia", MySqlDbType.Decimal).Value =
+                distancia.HasValue ? (object)distancia.Value : DBNull.Value;
+            cmd.Parameters.Add("@TempoEstimado", MySqlDbType.VarChar, 50).Value =
+                string.IsNullOrWhiteSpace(txtTempoEstimado.Text) ? (object)DBNull.Value : txtTempoEstimado.Text.Trim();
+        }
+
         private void btnSalvar_Click(object sender, RoutedEventArgs e)
         {
             decimal valor;
+            decimal? distancia;
 
-            if (!ValidarFormulario(out valor))
+            if (!ValidarFormulario(out valor, out distancia))
                 return;
 
             try
@@ -517,7 +553,11 @@ ORDER BY r.Id DESC;";
                         DataRota,
                         Estado,
                         Valor,
-                        Observacoes
+                        Observacoes,
+                        Origem,
+                        Destino,
+                        Distancia,
+                        TempoEstimado
                     )
                     VALUES
                     (
@@ -528,7 +568,11 @@ ORDER BY r.Id DESC;";
                         @DataRota,
                         @Estado,
                         @Valor,
-                        @Observacoes
+                        @Observacoes,
+                        @Origem,
+                        @Destino,
+                        @Distancia,
+                        @TempoEstimado
                     );",
                     con))
                 {
@@ -569,6 +613,8 @@ ORDER BY r.Id DESC;";
                         ? (object)DBNull.Value
                         : txtObservacoes.Text.Trim();
 
+                    AdicionarParametrosPercurso(cmd, distancia);
+
                     linhasAfetadas = cmd.ExecuteNonQuery();
                 }
 
@@ -603,7 +649,7 @@ ORDER BY r.Id DESC;";
         /// Builds "Field: before → after" pairs joined by " | ", comparing the grid row against the
         /// current form before it is saved. Unchanged fields are left out.
         /// </summary>
-        private string ConstruirDetalheAlteracoesRota(DataRowView anterior, decimal valor)
+        private string ConstruirDetalheAlteracoesRota(DataRowView anterior, decimal valor, decimal? distancia)
         {
             List<string> alteracoes = new List<string>();
 
@@ -617,6 +663,10 @@ ORDER BY r.Id DESC;";
             // re-parsed to 12.50.
             AdicionarAlteracaoRota(alteracoes, "Valor", anterior["Valor"], string.IsNullOrWhiteSpace(txtValor.Text) ? string.Empty : valor.ToString("0.00"));
             AdicionarAlteracaoRota(alteracoes, "Observações", anterior["Observacoes"], txtObservacoes.Text);
+            AdicionarAlteracaoRota(alteracoes, "Origem", anterior["Origem"], txtOrigem.Text);
+            AdicionarAlteracaoRota(alteracoes, "Destino", anterior["Destino"], txtDestino.Text);
+            AdicionarAlteracaoRota(alteracoes, "Distância", anterior["Distancia"], distancia.HasValue ? distancia.Value.ToString("0.00") : string.Empty);
+            AdicionarAlteracaoRota(alteracoes, "Tempo estimado", anterior["TempoEstimado"], txtTempoEstimado.Text);
 
             return alteracoes.Count == 0
                 ? "Guardada sem alterações detetadas."
@@ -740,14 +790,15 @@ ORDER BY r.Id DESC;";
             }
 
             decimal valor;
+            decimal? distancia;
 
-            if (!ValidarFormulario(out valor))
+            if (!ValidarFormulario(out valor, out distancia))
                 return;
 
             // The detail text is built before the update, while the selected row still holds the
             // values that were stored in the database.
             int id = Convert.ToInt32(linha["Id"]);
-            string detalheAlteracoesRota = ConstruirDetalheAlteracoesRota(linha, valor);
+            string detalheAlteracoesRota = ConstruirDetalheAlteracoesRota(linha, valor, distancia);
 
             try
             {
@@ -765,7 +816,11 @@ ORDER BY r.Id DESC;";
                         DataRota = @DataRota,
                         Estado = @Estado,
                         Valor = @Valor,
-                        Observacoes = @Observacoes
+                        Observacoes = @Observacoes,
+                        Origem = @Origem,
+                        Destino = @Destino,
+                        Distancia = @Distancia,
+                        TempoEstimado = @TempoEstimado
                     WHERE Id = @Id;",
                     con))
                 {
@@ -805,6 +860,8 @@ ORDER BY r.Id DESC;";
                         string.IsNullOrWhiteSpace(txtObservacoes.Text)
                         ? (object)DBNull.Value
                         : txtObservacoes.Text.Trim();
+
+                    AdicionarParametrosPercurso(cmd, distancia);
 
                     linhasAfetadas = cmd.ExecuteNonQuery();
                 }
@@ -958,6 +1015,13 @@ ORDER BY r.Id DESC;";
             txtValor.Text = valor == null ? string.Empty : Convert.ToDecimal(valor).ToString("0.00");
 
             txtObservacoes.Text = Convert.ToString(ObterValorOuNulo(linha, "Observacoes"));
+            txtOrigem.Text = Convert.ToString(ObterValorOuNulo(linha, "Origem"));
+            txtDestino.Text = Convert.ToString(ObterValorOuNulo(linha, "Destino"));
+
+            object distancia = ObterValorOuNulo(linha, "Distancia");
+            txtDistancia.Text = distancia == null ? string.Empty : Convert.ToDecimal(distancia).ToString("0.00");
+
+            txtTempoEstimado.Text = Convert.ToString(ObterValorOuNulo(linha, "TempoEstimado"));
         }
 
         /// <summary>
@@ -1124,7 +1188,7 @@ ORDER BY r.Id DESC;";
         /// Both tables are filled on one connection; a missing route leaves dadosRota empty, which
         /// the caller checks, and orders are listed by ascending id.
         /// </summary>
-        private void CarregarDadosFolhaRota(int rotaId, out DataTable dadosRota, out DataTable pedidosRota)
+        internal static void CarregarDadosFolhaRota(int rotaId, out DataTable dadosRota, out DataTable pedidosRota)
         {
             dadosRota = new DataTable();
             pedidosRota = new DataTable();
