@@ -59,8 +59,8 @@ CREATE TABLE Tarifas (
     Nome VARCHAR(100) NOT NULL,
     Descricao VARCHAR(255) NULL,
     ValorBase DECIMAL(18,2) NOT NULL DEFAULT 0,
-    ValorKm DECIMAL(18,2) NOT NULL DEFAULT 0,
-    ValorKg DECIMAL(18,2) NOT NULL DEFAULT 0,
+    ValorKm DECIMAL(18,4) NOT NULL DEFAULT 0,
+    ValorKg DECIMAL(18,4) NOT NULL DEFAULT 0,
     IvaPercentual DECIMAL(5,2) NOT NULL DEFAULT 0,
     Ativa BOOLEAN NOT NULL DEFAULT TRUE,
     DataCriacao DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
@@ -89,8 +89,8 @@ CREATE TABLE Pedidos (
     DistanciaKm DECIMAL(18,2) NULL,
     PesoFaturavel DECIMAL(18,3) NULL,
     ValorBase DECIMAL(18,2) NULL,
-    ValorKm DECIMAL(18,2) NULL,
-    ValorKg DECIMAL(18,2) NULL,
+    ValorKm DECIMAL(18,4) NULL,
+    ValorKg DECIMAL(18,4) NULL,
     ValorPortagens DECIMAL(18,2) NULL,
     DescontoPercentual DECIMAL(5,2) NULL,
     IvaPercentual DECIMAL(5,2) NULL,
@@ -105,6 +105,7 @@ CREATE TABLE Pedidos (
     TelefoneDestinatario VARCHAR(30) NULL,
     DataCarga DATETIME NULL,
     DataDescarga DATETIME NULL,
+    CONSTRAINT FK_Pedidos_Clientes FOREIGN KEY (ClienteId) REFERENCES Clientes (Id),
     CONSTRAINT FK_Pedidos_Tarifas FOREIGN KEY (TarifaId) REFERENCES Tarifas (Id)
 ) DEFAULT CHARSET = utf8mb4;
 
@@ -120,7 +121,8 @@ CREATE TABLE PedidoMercadorias (
     Volume DECIMAL(18,6) NULL,
     TipoEmbalagem VARCHAR(100) NULL,
     Notas VARCHAR(500) NULL,
-    KEY IX_PedidoMercadorias_PedidoId (PedidoId)
+    KEY IX_PedidoMercadorias_PedidoId (PedidoId),
+    CONSTRAINT FK_PedidoMercadorias_Pedidos FOREIGN KEY (PedidoId) REFERENCES Pedidos (Id) ON DELETE CASCADE
 ) DEFAULT CHARSET = utf8mb4;
 
 CREATE TABLE Rotas (
@@ -136,7 +138,11 @@ CREATE TABLE Rotas (
     Origem VARCHAR(150) NULL,
     Destino VARCHAR(150) NULL,
     Distancia DECIMAL(18,2) NULL,
-    TempoEstimado VARCHAR(50) NULL
+    TempoEstimado VARCHAR(50) NULL,
+    CONSTRAINT FK_Rotas_Motoristas FOREIGN KEY (MotoristaId) REFERENCES Motoristas (Id),
+    CONSTRAINT FK_Rotas_Ajudantes FOREIGN KEY (AjudanteId) REFERENCES Motoristas (Id),
+    CONSTRAINT FK_Rotas_Veiculos FOREIGN KEY (VeiculoId) REFERENCES Veiculos (Id),
+    CONSTRAINT FK_Rotas_Reboques FOREIGN KEY (ReboqueId) REFERENCES Veiculos (Id)
 ) DEFAULT CHARSET = utf8mb4;
 
 CREATE TABLE RotaPedidos (
@@ -156,7 +162,10 @@ CREATE TABLE Fretes (
     RotaId INT NOT NULL,
     DataFrete DATE NOT NULL,
     Valor DECIMAL(18,2) NOT NULL DEFAULT 0,
-    Status VARCHAR(30) NULL
+    Status VARCHAR(30) NULL,
+    CONSTRAINT FK_Fretes_Clientes FOREIGN KEY (ClienteId) REFERENCES Clientes (Id),
+    CONSTRAINT FK_Fretes_Motoristas FOREIGN KEY (MotoristaId) REFERENCES Motoristas (Id),
+    CONSTRAINT FK_Fretes_Veiculos FOREIGN KEY (VeiculoId) REFERENCES Veiculos (Id)
 ) DEFAULT CHARSET = utf8mb4;
 
 CREATE TABLE InspecoesVeiculos (
@@ -166,7 +175,8 @@ CREATE TABLE InspecoesVeiculos (
     ProximaInspecao DATE NULL,
     Resultado VARCHAR(50) NULL,
     ValorInspecao DECIMAL(18,2) NULL,
-    Observacoes VARCHAR(500) NULL
+    Observacoes VARCHAR(500) NULL,
+    CONSTRAINT FK_InspecoesVeiculos_Veiculos FOREIGN KEY (VeiculoId) REFERENCES Veiculos (Id)
 ) DEFAULT CHARSET = utf8mb4;
 
 CREATE TABLE ManutencoesVeiculos (
@@ -177,7 +187,8 @@ CREATE TABLE ManutencoesVeiculos (
     Quilometragem INT NULL,
     Custo DECIMAL(18,2) NULL,
     ProximaManutencao DATE NULL,
-    Observacoes VARCHAR(500) NULL
+    Observacoes VARCHAR(500) NULL,
+    CONSTRAINT FK_ManutencoesVeiculos_Veiculos FOREIGN KEY (VeiculoId) REFERENCES Veiculos (Id)
 ) DEFAULT CHARSET = utf8mb4;
 
 CREATE TABLE SegurosVeiculos (
@@ -188,7 +199,8 @@ CREATE TABLE SegurosVeiculos (
     DataInicio DATE NULL,
     DataValidade DATE NULL,
     ValorAnual DECIMAL(18,2) NULL,
-    Observacoes VARCHAR(500) NULL
+    Observacoes VARCHAR(500) NULL,
+    CONSTRAINT FK_SegurosVeiculos_Veiculos FOREIGN KEY (VeiculoId) REFERENCES Veiculos (Id)
 ) DEFAULT CHARSET = utf8mb4;
 
 CREATE TABLE OficinaClientes (
@@ -236,7 +248,8 @@ CREATE TABLE OficinaManutencoes (
     ValorTotal DECIMAL(18,2) AS (ValorPecas + ValorMaoObra + ValorOutros) STORED,
     Faturada BOOLEAN NOT NULL DEFAULT FALSE,
     DataFaturacao DATETIME NULL,
-    Observacoes VARCHAR(500) NULL
+    Observacoes VARCHAR(500) NULL,
+    CONSTRAINT FK_OficinaManutencoes_Viaturas FOREIGN KEY (OficinaViaturaId) REFERENCES OficinaViaturas (Id)
 ) DEFAULT CHARSET = utf8mb4;
 
 CREATE TABLE OficinaManutencaoPecas (

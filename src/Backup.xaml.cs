@@ -131,6 +131,10 @@ namespace Transportadora_1
                 {
                     comando.CommandTimeout = 0;
                     mySqlBackup.ImportFromFile(caminhoBackup);
+
+                    // A statement that fails stops the import without throwing; its error is kept.
+                    if (mySqlBackup.LastError != null)
+                        throw mySqlBackup.LastError;
                 }
 
                 AuditoriaService.Registar(

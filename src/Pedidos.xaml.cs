@@ -1726,8 +1726,8 @@ namespace Transportadora_1
                 using (MySqlConnection conexao =
                     Conexao.Abrir())
                 {
-                    // The goods rows are not deleted here. The confirmation text assumes the
-                    // database removes them along with the order.
+                    // The goods rows go with the order: the database cascades the delete to
+                    // PedidoMercadorias.
                     string sql = @"
                         DELETE FROM Pedidos
                         WHERE Id = @Id";

@@ -163,8 +163,8 @@ namespace Transportadora_1
         private void Parametros(MySqlCommand cmd, string placa, int? ano, decimal? capacidade)
         {
             cmd.Parameters.AddWithValue("@Placa", placa);
-            cmd.Parameters.AddWithValue("@Marca", Db(txtMarca.Text));
-            cmd.Parameters.AddWithValue("@Modelo", Db(txtModelo.Text));
+            cmd.Parameters.AddWithValue("@Marca", (txtMarca.Text ?? "").Trim());
+            cmd.Parameters.AddWithValue("@Modelo", (txtModelo.Text ?? "").Trim());
             cmd.Parameters.AddWithValue("@Ano", ano.HasValue ? (object)ano.Value : DBNull.Value);
             cmd.Parameters.AddWithValue("@Cor", Db(txtCor.Text));
             cmd.Parameters.AddWithValue("@Capacidade", capacidade.HasValue ? (object)capacidade.Value : DBNull.Value);

@@ -62,5 +62,34 @@ namespace Transportadora_1.Tests
                 Assert.Equal(1451, emUso.Number);
             }
         }
+
+        [Fact]
+        public void AClientWithOrders_IsRefused_AndAnOrdersGoodsGoWithTheOrder()
+        {
+            using (MySqlConnection conn = Conexao.Abrir())
+            {
+                object cliente = Scalar(conn, "INSERT INTO Clientes (Nome) VALUES ('Cliente com pedido'); SELECT LAST_INSERT_ID()");
+                object pedido = Scalar(conn, "INSERT INTO Pedidos (ClienteId, DataPedido) VALUES (" + cliente + ", CURDATE()); SELECT LAST_INSERT_ID()");
+                Scalar(conn, "INSERT INTO PedidoMercadorias (PedidoId, Descricao) VALUES (" + pedido + ", 'Caixa'), (" + pedido + ", 'Palete')");
+
+                MySqlException emUso = Assert.Throws<MySqlException>(
+                    () => Scalar(conn, "DELETE FROM Clientes WHERE Id = " + cliente));
+                Scalar(conn, "DELETE FROM Pedidos WHERE Id = " + pedido);
+
+                Assert.Equal(1451, emUso.Number);
+                Assert.Equal(0L, Scalar(conn, "SELECT COUNT(*) FROM PedidoMercadorias WHERE PedidoId = " + pedido));
+            }
+        }
+
+        [Fact]
+        public void PerKmAndPerKgRates_KeepFourDecimals()
+        {
+            using (MySqlConnection conn = Conexao.Abrir())
+            {
+                Scalar(conn, "INSERT INTO Tarifas (Nome, ValorKm, ValorKg) VALUES ('Quatro casas', 1.2345, 0.0850)");
+
+                Assert.Equal(0.0850m, Scalar(conn, "SELECT ValorKg FROM Tarifas WHERE Nome = 'Quatro casas'"));
+            }
+        }
     }
 }
