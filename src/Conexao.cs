@@ -19,7 +19,7 @@ namespace Transportadora_1
                   User ID=<DB_USER>;
                   Password=<DB_PASSWORD>;
                   Character Set=utf8mb4;
-                  SslMode=None;");
+                  SslMode=Required;");
             // A failed open throws here and the connection is never returned.
             conn.Open();
 

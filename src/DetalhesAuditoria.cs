@@ -14,8 +14,8 @@ namespace Transportadora_1
         {
             InitializeComponent();
 
-            // A null row closes the window before it is shown and skips loading, so the field
-            // helpers never receive null.
+            // A null row skips loading, so the field helpers never receive null, and closes the
+            // window from Loaded, once the caller has shown it.
             if (registo == null)
             {
                 MessageBox.Show(
@@ -24,7 +24,7 @@ namespace Transportadora_1
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
 
-                Close();
+                Loaded += (s, e) => Close();
                 return;
             }
 

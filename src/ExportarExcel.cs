@@ -66,8 +66,8 @@ namespace Transportadora_1
 
                     linha++;
 
-                    // Dados
-                    foreach (DataRow row in tabela.Table.Rows)
+                    // Dados: the rows of the view, so the grid's filter and sort carry over.
+                    foreach (DataRowView row in tabela)
                     {
                         for (int c = 0; c < tabela.Table.Columns.Count; c++)
                         {

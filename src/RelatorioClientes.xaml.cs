@@ -3,6 +3,7 @@ using System;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
+using System.Text.RegularExpressions;
 
 namespace Transportadora_1
 {
@@ -73,8 +74,8 @@ namespace Transportadora_1
                 return;
 
             // Doubling single quotes keeps the typed text inside the quoted literal, e.g. d'Ouro
-            // becomes 'd''Ouro'.
-            string texto = txtPesquisar.Text.Replace("'", "''");
+            // becomes 'd''Ouro'; [, ], * and % are wrapped in brackets so they match literally.
+            string texto = Regex.Replace(txtPesquisar.Text, @"[\[\]\*%]", "[$0]").Replace("'", "''");
 
             // Empty text gives LIKE '%%', which matches any row where at least one of these
             // columns is non-null.

@@ -3,6 +3,7 @@ using System;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
+using System.Text.RegularExpressions;
 
 namespace Transportadora_1
 {
@@ -58,9 +59,9 @@ namespace Transportadora_1
                 return;
 
             // Doubling single quotes keeps the text inside the quoted filter literal, e.g. a'b
-            // becomes 'a''b'.
+            // becomes 'a''b'; [, ], * and % are wrapped in brackets so they match literally.
             string texto =
-                txtPesquisar.Text.Replace("'", "''");
+                Regex.Replace(txtPesquisar.Text, @"[\[\]\*%]", "[$0]").Replace("'", "''");
 
             // Only Tipo, Descricao and Categoria are searched. Valor and DataLancamento are not
             // matched by the typed text.

@@ -3,6 +3,7 @@ using System;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
+using System.Text.RegularExpressions;
 
 namespace Transportadora_1
 {
@@ -77,8 +78,9 @@ namespace Transportadora_1
             if (view == null)
                 return;
 
-            // Doubling single quotes keeps the text inside the quoted filter literal.
-            string texto = txtPesquisar.Text.Replace("'", "''");
+            // Doubling single quotes keeps the text inside the quoted filter literal; [, ], * and %
+            // are wrapped in brackets so they match literally.
+            string texto = Regex.Replace(txtPesquisar.Text, @"[\[\]\*%]", "[$0]").Replace("'", "''");
 
             // Searches the joined display names, not the ids. DataFrete and Valor are not matched.
             view.RowFilter =

@@ -3,6 +3,7 @@ using System;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
+using System.Text.RegularExpressions;
 
 namespace Transportadora_1
 {
@@ -77,8 +78,8 @@ namespace Transportadora_1
                 return;
 
             // Doubling single quotes keeps the text inside the quoted filter literal, e.g. d'Ouro
-            // becomes 'd''Ouro'.
-            string texto = txtPesquisar.Text.Replace("'", "''");
+            // becomes 'd''Ouro'; [, ], * and % are wrapped in brackets so they match literally.
+            string texto = Regex.Replace(txtPesquisar.Text, @"[\[\]\*%]", "[$0]").Replace("'", "''");
 
             // ValidadeCNH is not searched. Each listed column must reach the DataTable as text,
             // because LIKE on a non-string column makes RowFilter throw.

@@ -3,6 +3,7 @@ using System;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
+using System.Text.RegularExpressions;
 
 namespace Transportadora_1
 {
@@ -71,9 +72,10 @@ namespace Transportadora_1
             if (view == null)
                 return;
 
-            // Doubling single quotes keeps the text inside the quoted filter literal.
+            // Doubling single quotes keeps the text inside the quoted filter literal; [, ], * and %
+            // are wrapped in brackets so they match literally.
             string texto =
-                txtPesquisar.Text.Replace("'", "''");
+                Regex.Replace(txtPesquisar.Text, @"[\[\]\*%]", "[$0]").Replace("'", "''");
 
             // Relies on TempoEstimado arriving as a string column. A numeric or time type would
             // make LIKE throw while the user types. Distancia is left out of the search.

@@ -3,6 +3,7 @@ using System;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
+using System.Text.RegularExpressions;
 
 namespace Transportadora_1
 {
@@ -75,8 +76,8 @@ namespace Transportadora_1
                 return;
 
             // Doubling single quotes keeps the text inside the quoted filter literal, e.g. a'b
-            // becomes 'a''b'.
-            string texto = txtPesquisar.Text.Replace("'", "''");
+            // becomes 'a''b'; [, ], * and % are wrapped in brackets so they match literally.
+            string texto = Regex.Replace(txtPesquisar.Text, @"[\[\]\*%]", "[$0]").Replace("'", "''");
 
             // Ano and Capacidade are not searched. Every listed column must be text, because LIKE
             // on a non-string column makes RowFilter throw.

@@ -43,9 +43,10 @@ namespace Transportadora_1
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
 
-                Close();
-                // Returning here skips loading and the Activated subscription, so a window that is
-                // closing never queries the database.
+                // Closed from Loaded, once the caller has shown it. Returning here skips loading
+                // and the Activated subscription, so a window that is closing never queries the
+                // database.
+                Loaded += (s, e) => Close();
                 return;
             }
 
@@ -356,8 +357,11 @@ namespace Transportadora_1
                 // connection that is already open here.
                 MySqlDataAdapter adaptador = new MySqlDataAdapter(sql, ligacao);
 
-                tabelaAuditoria = new DataTable();
-                adaptador.Fill(tabelaAuditoria);
+                // Filled first and kept only once the query succeeds, so a failed reload leaves
+                // the table that the grid still shows.
+                DataTable tabela = new DataTable();
+                adaptador.Fill(tabela);
+                tabelaAuditoria = tabela;
             }
 
             // ItemsSource is detached first because Items.Clear is only allowed on a grid that has

@@ -403,55 +403,67 @@ namespace Transportadora_1
 
             int linhasAfetadas;
 
-            using (MySqlConnection conexao = Conexao.Abrir())
+            try
             {
-                string sql = @"
-                INSERT INTO Financeiro
-                (
-                    Tipo,
-                    Descricao,
-                    Valor,
-                    DataLancamento,
-                    Categoria,
-                    Origem,
-                    RotaId
-                )
-                VALUES
-                (
-                    @Tipo,
-                    @Descricao,
-                    @Valor,
-                    @DataLancamento,
-                    @Categoria,
-                    @Origem,
-                    NULL
-                );";
-
-                using (MySqlCommand cmd = new MySqlCommand(sql, conexao))
+                using (MySqlConnection conexao = Conexao.Abrir())
                 {
-                    cmd.Parameters.Add("@Tipo", MySqlDbType.VarChar, 30).Value = tipo;
-                    // Blank description and category are stored as NULL rather than an empty
-                    // string; the audit and print helpers show both the same way.
-                    cmd.Parameters.Add("@Descricao", MySqlDbType.VarChar, 300).Value =
-                        string.IsNullOrWhiteSpace(descricao)
-                            ? (object)DBNull.Value
-                            : descricao;
-                    // Precision 18 and scale 2 match the money format; the provider rounds or
-                    // rejects values with more than two decimals.
-                    cmd.Parameters.Add("@Valor", MySqlDbType.Decimal).Precision = 18;
-                    cmd.Parameters["@Valor"].Scale = 2;
-                    cmd.Parameters["@Valor"].Value = valor;
-                    cmd.Parameters.Add("@DataLancamento", MySqlDbType.Date).Value =
-                        dataLancamento.Date;
-                    cmd.Parameters.Add("@Categoria", MySqlDbType.VarChar, 100).Value =
-                        string.IsNullOrWhiteSpace(categoria)
-                            ? (object)DBNull.Value
-                            : categoria;
+                    string sql = @"
+                    INSERT INTO Financeiro
+                    (
+                        Tipo,
+                        Descricao,
+                        Valor,
+                        DataLancamento,
+                        Categoria,
+                        Origem,
+                        RotaId
+                    )
+                    VALUES
+                    (
+                        @Tipo,
+                        @Descricao,
+                        @Valor,
+                        @DataLancamento,
+                        @Categoria,
+                        @Origem,
+                        NULL
+                    );";
 
-                    cmd.Parameters.Add("@Origem", MySqlDbType.VarChar, 30).Value = origem;
+                    using (MySqlCommand cmd = new MySqlCommand(sql, conexao))
+                    {
+                        cmd.Parameters.Add("@Tipo", MySqlDbType.VarChar, 30).Value = tipo;
+                        // Blank description and category are stored as NULL rather than an empty
+                        // string; the audit and print helpers show both the same way.
+                        cmd.Parameters.Add("@Descricao", MySqlDbType.VarChar, 300).Value =
+                            string.IsNullOrWhiteSpace(descricao)
+                                ? (object)DBNull.Value
+                                : descricao;
+                        // Precision 18 and scale 2 match the money format; the provider rounds or
+                        // rejects values with more than two decimals.
+                        cmd.Parameters.Add("@Valor", MySqlDbType.Decimal).Precision = 18;
+                        cmd.Parameters["@Valor"].Scale = 2;
+                        cmd.Parameters["@Valor"].Value = valor;
+                        cmd.Parameters.Add("@DataLancamento", MySqlDbType.Date).Value =
+                            dataLancamento.Date;
+                        cmd.Parameters.Add("@Categoria", MySqlDbType.VarChar, 100).Value =
+                            string.IsNullOrWhiteSpace(categoria)
+                                ? (object)DBNull.Value
+                                : categoria;
 
-                    linhasAfetadas = cmd.ExecuteNonQuery();
+                        cmd.Parameters.Add("@Origem", MySqlDbType.VarChar, 30).Value = origem;
+
+                        linhasAfetadas = cmd.ExecuteNonQuery();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Não foi possível guardar o lançamento.\n\n" + ex.Message,
+                    "Financeiro",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
             }
 
             // The audit entry, reload and form reset happen only when the insert reports a row.
@@ -620,52 +632,65 @@ namespace Transportadora_1
             // ele continuará sendo considerado parte daquele lançamento automático de rota.
             // Assim, a sincronização de rotas concluídas não volta a inserir um duplicado.
 
-            DataRow registoAnterior = ObterDadosAnterioresFinanceiro(id);
-            // The old values are read in a separate connection before the UPDATE, so the audit
-            // reflects the row as it was just before the write.
-            string detalheAlteracoes = ConstruirDetalheAlteracoesFinanceiro(registoAnterior, tipo, descricao, valor, dataLancamento, categoria);
-
+            string detalheAlteracoes;
             int linhasAfetadas;
 
-            using (MySqlConnection conexao = Conexao.Abrir())
+            try
             {
-                // RotaId is left out of SET on purpose, so a route-generated entry keeps its link
-                // and the sync will not book it again.
-                string sql = @"
-                UPDATE Financeiro
-                SET
-                    Tipo = @Tipo,
-                    Descricao = @Descricao,
-                    Valor = @Valor,
-                    DataLancamento = @DataLancamento,
-                    Categoria = @Categoria,
-                    Origem = @Origem
-                WHERE Id = @Id;";
+                DataRow registoAnterior = ObterDadosAnterioresFinanceiro(id);
+                // The old values are read in a separate connection before the UPDATE, so the audit
+                // reflects the row as it was just before the write.
+                detalheAlteracoes = ConstruirDetalheAlteracoesFinanceiro(registoAnterior, tipo, descricao, valor, dataLancamento, categoria);
 
-                using (MySqlCommand cmd = new MySqlCommand(sql, conexao))
+                using (MySqlConnection conexao = Conexao.Abrir())
                 {
-                    cmd.Parameters.Add("@Id", MySqlDbType.Int32).Value = id;
-                    cmd.Parameters.Add("@Tipo", MySqlDbType.VarChar, 30).Value = tipo;
+                    // RotaId is left out of SET on purpose, so a route-generated entry keeps its
+                    // link and the sync will not book it again.
+                    string sql = @"
+                    UPDATE Financeiro
+                    SET
+                        Tipo = @Tipo,
+                        Descricao = @Descricao,
+                        Valor = @Valor,
+                        DataLancamento = @DataLancamento,
+                        Categoria = @Categoria,
+                        Origem = @Origem
+                    WHERE Id = @Id;";
 
-                    cmd.Parameters.Add("@Descricao", MySqlDbType.VarChar, 300).Value =
-                        string.IsNullOrWhiteSpace(descricao)
-                            ? (object)DBNull.Value
-                            : descricao;
+                    using (MySqlCommand cmd = new MySqlCommand(sql, conexao))
+                    {
+                        cmd.Parameters.Add("@Id", MySqlDbType.Int32).Value = id;
+                        cmd.Parameters.Add("@Tipo", MySqlDbType.VarChar, 30).Value = tipo;
 
-                    cmd.Parameters.Add("@Valor", MySqlDbType.Decimal).Precision = 18;
-                    cmd.Parameters["@Valor"].Scale = 2;
-                    cmd.Parameters["@Valor"].Value = valor;
-                    cmd.Parameters.Add("@DataLancamento", MySqlDbType.Date).Value =
-                        dataLancamento.Date;
-                    cmd.Parameters.Add("@Categoria", MySqlDbType.VarChar, 100).Value =
-                        string.IsNullOrWhiteSpace(categoria)
-                            ? (object)DBNull.Value
-                            : categoria;
+                        cmd.Parameters.Add("@Descricao", MySqlDbType.VarChar, 300).Value =
+                            string.IsNullOrWhiteSpace(descricao)
+                                ? (object)DBNull.Value
+                                : descricao;
 
-                    cmd.Parameters.Add("@Origem", MySqlDbType.VarChar, 30).Value = origem;
+                        cmd.Parameters.Add("@Valor", MySqlDbType.Decimal).Precision = 18;
+                        cmd.Parameters["@Valor"].Scale = 2;
+                        cmd.Parameters["@Valor"].Value = valor;
+                        cmd.Parameters.Add("@DataLancamento", MySqlDbType.Date).Value =
+                            dataLancamento.Date;
+                        cmd.Parameters.Add("@Categoria", MySqlDbType.VarChar, 100).Value =
+                            string.IsNullOrWhiteSpace(categoria)
+                                ? (object)DBNull.Value
+                                : categoria;
 
-                    linhasAfetadas = cmd.ExecuteNonQuery();
+                        cmd.Parameters.Add("@Origem", MySqlDbType.VarChar, 30).Value = origem;
+
+                        linhasAfetadas = cmd.ExecuteNonQuery();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Não foi possível atualizar o lançamento.\n\n" + ex.Message,
+                    "Financeiro",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
             }
 
             // No rows affected, for example when the entry was deleted elsewhere, means no audit
@@ -726,16 +751,28 @@ namespace Transportadora_1
 
             int linhasAfetadas;
 
-            using (MySqlConnection conexao = Conexao.Abrir())
+            try
             {
-                string sql = "DELETE FROM Financeiro WHERE Id = @Id;";
-
-                using (MySqlCommand cmd = new MySqlCommand(sql, conexao))
+                using (MySqlConnection conexao = Conexao.Abrir())
                 {
-                    cmd.Parameters.Add("@Id", MySqlDbType.Int32).Value = id;
+                    string sql = "DELETE FROM Financeiro WHERE Id = @Id;";
 
-                    linhasAfetadas = cmd.ExecuteNonQuery();
+                    using (MySqlCommand cmd = new MySqlCommand(sql, conexao))
+                    {
+                        cmd.Parameters.Add("@Id", MySqlDbType.Int32).Value = id;
+
+                        linhasAfetadas = cmd.ExecuteNonQuery();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Não foi possível eliminar o lançamento.\n\n" + ex.Message,
+                    "Financeiro",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
             }
 
             if (linhasAfetadas > 0)
