@@ -183,13 +183,13 @@ namespace Transportadora_1
                 return;
             }
 
-            // The previous values are read before the UPDATE runs, because afterwards the row
-            // already holds the new values. A new warehouse has nothing to compare.
-            DataRow dadosAnteriores = armazemId == 0 ? null : ObterDadosAnterioresArmazem(armazemId);
-            string detalheAlteracoes = armazemId == 0 ? string.Empty : ConstruirDetalheAlteracoesArmazem(dadosAnteriores, codigo, nome, estado);
-
             try
             {
+                // The previous values are read before the UPDATE runs, because afterwards the row
+                // already holds the new values. A new warehouse has nothing to compare.
+                DataRow dadosAnteriores = armazemId == 0 ? null : ObterDadosAnterioresArmazem(armazemId);
+                string detalheAlteracoes = armazemId == 0 ? string.Empty : ConstruirDetalheAlteracoesArmazem(dadosAnteriores, codigo, nome, estado);
+
                 using (MySqlConnection conexao = Conexao.Abrir())
                 using (MySqlCommand comando = new MySqlCommand())
                 {
@@ -219,7 +219,13 @@ namespace Transportadora_1
                     comando.Parameters.Add("@Nome", MySqlDbType.VarChar, 100).Value = nome;
                     comando.Parameters.Add("@Estado", MySqlDbType.VarChar, 20).Value = estado;
 
-                    comando.ExecuteNonQuery();
+                    // An edit that matches no row, because the warehouse was deleted meanwhile, is
+                    // not logged and leaves the form as it is.
+                    if (comando.ExecuteNonQuery() == 0)
+                    {
+                        MessageBox.Show("O armazém selecionado já não existe.", "Armazéns", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
                 }
 
                 // The audit entry is written only after ExecuteNonQuery succeeds, so a failed save

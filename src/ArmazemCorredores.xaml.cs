@@ -320,22 +320,22 @@ namespace Transportadora_1
                 return;
             }
 
-            // The previous values are read before the write, because after the UPDATE the row
-            // already holds the new values and the change detail would always come out empty. A
-            // new aisle (id 0) has nothing to compare against, so no lookup is made.
-            DataRow anterior = corredorId == 0
-                ? null
-                : ObterDadosAnterioresCorredor(corredorId);
-            string detalheAlteracoes = corredorId == 0
-                ? string.Empty
-                : ConstruirDetalheAlteracoesCorredor(anterior,
-                    armazemId,
-                    codigo,
-                    descricao,
-                    estado);
-
             try
             {
+                // The previous values are read before the write, because after the UPDATE the row
+                // already holds the new values and the change detail would always come out empty. A
+                // new aisle (id 0) has nothing to compare against, so no lookup is made.
+                DataRow anterior = corredorId == 0
+                    ? null
+                    : ObterDadosAnterioresCorredor(corredorId);
+                string detalheAlteracoes = corredorId == 0
+                    ? string.Empty
+                    : ConstruirDetalheAlteracoesCorredor(anterior,
+                        armazemId,
+                        codigo,
+                        descricao,
+                        estado);
+
                 using (MySqlConnection ligacao = Conexao.Abrir())
                 {
                     using (MySqlCommand comando = new MySqlCommand())

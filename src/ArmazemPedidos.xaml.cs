@@ -175,8 +175,8 @@ namespace Transportadora_1
                     CONCAT(
                     UPPER(LTRIM(RTRIM(A.Codigo))), '-',
                     UPPER(LTRIM(RTRIM(C.Codigo))), '-',
-                    RIGHT(CONCAT('00', P.Numero), 2), '-',
-                    RIGHT(CONCAT('00', H.Numero), 2)),
+                    LPAD(P.Numero, GREATEST(CHAR_LENGTH(P.Numero), 2), '0'), '-',
+                    LPAD(H.Numero, GREATEST(CHAR_LENGTH(H.Numero), 2), '0')),
                     NULL,
                     'Disponível'
                 FROM Armazens A
@@ -320,7 +320,7 @@ namespace Transportadora_1
                         CONCAT(Codigo,
                             ' | Corredor ', IFNULL(Corredor, ''),
                             ' | Posição ',
-                            RIGHT(CONCAT('00', Posicao), 2),
+                            LPAD(Posicao, GREATEST(CHAR_LENGTH(Posicao), 2), '0'),
                             ' | Altura ', Altura,
                             CASE
                                 WHEN IFNULL(Descricao, '') = '' THEN ''
@@ -1334,8 +1334,9 @@ private void RegistarMovimentoPedidoArmazem(string tipo)
             int origemVolumes = 0;
 
             // The source is re-read inside the transaction and restricted to the current order, so
-            // a stale grid selection for another order yields no origin.
-            if (pedidoArmazemLocalizacaoSelecionadaId > 0)
+            // a stale grid selection for another order yields no origin. An entry has no origin,
+            // whatever placement the grid has selected.
+            if (!entrada && pedidoArmazemLocalizacaoSelecionadaId > 0)
             {
                 // If the placement no longer exists, origin stays 0. A transfer or exit then
                 // updates or deletes nothing, and the movement is still logged, with a null origin

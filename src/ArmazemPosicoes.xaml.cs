@@ -187,7 +187,7 @@ namespace Transportadora_1
                         A.Codigo AS ArmazemCodigo,
                         C.Codigo AS CorredorCodigo,
                         P.Numero,
-                        LPAD(P.Numero, 2, '0') AS Codigo,
+                        LPAD(P.Numero, GREATEST(CHAR_LENGTH(P.Numero), 2), '0') AS Codigo,
                         P.Descricao,
                         P.Estado,
                         P.DataCriacao
@@ -448,28 +448,28 @@ OR CAST(P.Numero AS CHAR) LIKE CONCAT('%', @Pesquisa, '%')
             string estado =
                 ObterComboItem(cmbPosicaoEstado, "Ativo");
 
-            // The previous values are read before the UPDATE runs. Read afterwards, they would
-            // equal the new ones and the audit would record no changes.
-            DataRow? dadosAnteriores =
-                posicaoId == 0
-                    ? null
-                    : ObterDadosAnterioresPosicao(posicaoId);
-
-            // The audit detail is built before the write for the same reason. It costs extra round
-            // trips even when the save later fails on a duplicate key.
-            string detalheAlteracoes =
-                posicaoId == 0
-                    ? string.Empty
-                    : ConstruirDetalheAlteracoesPosicao(
-                        dadosAnteriores,
-                        corredorId,
-                        numero,
-                        descricao,
-                        estado
-                    );
-
             try
             {
+                // The previous values are read before the UPDATE runs. Read afterwards, they would
+                // equal the new ones and the audit would record no changes.
+                DataRow? dadosAnteriores =
+                    posicaoId == 0
+                        ? null
+                        : ObterDadosAnterioresPosicao(posicaoId);
+
+                // The audit detail is built before the write for the same reason. It costs extra
+                // round trips even when the save later fails on a duplicate key.
+                string detalheAlteracoes =
+                    posicaoId == 0
+                        ? string.Empty
+                        : ConstruirDetalheAlteracoesPosicao(
+                            dadosAnteriores,
+                            corredorId,
+                            numero,
+                            descricao,
+                            estado
+                        );
+
                 using MySqlConnection conn =
                     Conexao.Abrir();
 
@@ -527,7 +527,18 @@ OR CAST(P.Numero AS CHAR) LIKE CONCAT('%', @Pesquisa, '%')
                     20
                 ).Value = estado;
 
-                cmd.ExecuteNonQuery();
+                // An edit that matches no row, because the position was deleted meanwhile, shows
+                // no success message and is not logged.
+                if (cmd.ExecuteNonQuery() == 0)
+                {
+                    MessageBox.Show(
+                        "A posição selecionada já não existe.",
+                        "Posições",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Warning
+                    );
+                    return;
+                }
 
                 AuditoriaService.Registar(
                     "Armazém",

@@ -490,27 +490,27 @@ namespace Transportadora_1
             int localizacaoId = Convert.ToInt32(
                 cmbStockLocalizacao.SelectedValue);
 
-            // Previous values are read before the transaction opens, on their own connection. The
-            // audit detail therefore compares the edit against the row as it stood before this
-            // save.
-            DataRow anterior = stockId == 0
-                ? null
-                : ObterDadosAnterioresStock(stockId);
-
-            // New records get no diff. The creation branch of the audit call builds its own
-            // summary instead.
-            string detalheAlteracoes = stockId == 0
-                ? string.Empty
-                : ConstruirDetalheAlteracoesStock(
-                    anterior,
-                    codigo,
-                    nome,
-                    localizacaoId,
-                    quantidade,
-                    stockMinimo);
-
             try
             {
+                // Previous values are read before the transaction opens, on their own connection.
+                // The audit detail therefore compares the edit against the row as it stood before
+                // this save.
+                DataRow anterior = stockId == 0
+                    ? null
+                    : ObterDadosAnterioresStock(stockId);
+
+                // New records get no diff. The creation branch of the audit call builds its own
+                // summary instead.
+                string detalheAlteracoes = stockId == 0
+                    ? string.Empty
+                    : ConstruirDetalheAlteracoesStock(
+                        anterior,
+                        codigo,
+                        nome,
+                        localizacaoId,
+                        quantidade,
+                        stockMinimo);
+
                 using (MySqlConnection conn = Conexao.Abrir())
                 using (MySqlTransaction transacao =
                     conn.BeginTransaction())

@@ -536,24 +536,24 @@ ORDER BY Numero";
             string descricao = txtAlturaDescricao.Text.Trim();
             string estado = ObterComboItem(cmbAlturaEstado, "Ativo");
 
-            // The previous values must be read before the UPDATE runs. Once the row is
-            // overwritten, the before-and-after audit detail can no longer be built. For new rows
-            // both stay empty because there is nothing to compare.
-            DataRow anterior = alturaId == 0
-                ? null
-                : ObterDadosAnterioresAltura(alturaId);
-
-            string detalheAuditoria = alturaId == 0
-                ? string.Empty
-                : ConstruirDetalheAlteracoesAltura(
-                    anterior,
-                    posicaoSelecionadaId,
-                    numeroAltura,
-                    descricao,
-                    estado);
-
             try
             {
+                // The previous values must be read before the UPDATE runs. Once the row is
+                // overwritten, the before-and-after audit detail can no longer be built. For new
+                // rows both stay empty because there is nothing to compare.
+                DataRow anterior = alturaId == 0
+                    ? null
+                    : ObterDadosAnterioresAltura(alturaId);
+
+                string detalheAuditoria = alturaId == 0
+                    ? string.Empty
+                    : ConstruirDetalheAlteracoesAltura(
+                        anterior,
+                        posicaoSelecionadaId,
+                        numeroAltura,
+                        descricao,
+                        estado);
+
                 using (MySqlConnection con = Conexao.Abrir())
                 {
                     using (MySqlCommand cmd = new MySqlCommand())
