@@ -277,7 +277,7 @@ namespace Transportadora_1
 
             // Negative values are always rejected; zero is rejected too unless aceitarZero is set,
             // and parsing uses the current culture's decimal separator.
-            if (!decimal.TryParse(texto, out valor) ||
+            if (!decimal.TryParse(texto, FormatoNumero.Estilo(texto), System.Globalization.CultureInfo.CurrentCulture, out valor) ||
                 valor < 0 ||
                 (!aceitarZero && valor == 0))
             {

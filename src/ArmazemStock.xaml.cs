@@ -210,7 +210,7 @@ namespace Transportadora_1
 
             // Parsing uses the current culture's decimal separator. Negative values are always
             // rejected, and zero is rejected only when aceitarZero is false.
-            if (!decimal.TryParse(texto, out valor) ||
+            if (!decimal.TryParse(texto, FormatoNumero.Estilo(texto), System.Globalization.CultureInfo.CurrentCulture, out valor) ||
                 valor < 0 ||
                 (!aceitarZero && valor == 0))
             {

@@ -803,7 +803,7 @@ namespace Transportadora_1
             if (!string.IsNullOrWhiteSpace(txtValor.Text) &&
                 !decimal.TryParse(
                     txtValor.Text.Trim(),
-                    NumberStyles.Number,
+                    FormatoNumero.Estilo(txtValor.Text),
                     CultureInfo.CurrentCulture,
                     out valor))
             {

@@ -90,8 +90,8 @@ namespace Transportadora_1
                 }
 
                 MessageBox.Show(etiquetas.Count + " etiqueta(s) criada(s) em formato 100 x 150 mm.", "Etiquetas de Mercadoria", MessageBoxButton.OK, MessageBoxImage.Information);
-                // Preview runs after the success message, and any error from opening the viewer is
-                // reported by the same catch.
+                // Preview runs after the success message; a PDF that no program can open is
+                // reported there, not by the catch below.
                 AbrirPreVisualizacao(caminhoPdf);
             }
             catch (Exception ex)
@@ -319,7 +319,14 @@ namespace Transportadora_1
         private static void AbrirPreVisualizacao(string caminhoPdf)
         {
             if (string.IsNullOrWhiteSpace(caminhoPdf) || !File.Exists(caminhoPdf)) return;
-            Process.Start(new ProcessStartInfo { FileName = caminhoPdf, UseShellExecute = true });
+            try
+            {
+                Process.Start(new ProcessStartInfo { FileName = caminhoPdf, UseShellExecute = true });
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                MessageBox.Show("O PDF foi guardado em:\n" + caminhoPdf + "\n\nNão existe um programa para o abrir.", "Etiquetas de Mercadoria", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
         }
 
         private static string LimparNomeFicheiro(string texto)

@@ -87,12 +87,20 @@ namespace Transportadora_1
 
                 System.Windows.MessageBox.Show("Excel exportado com sucesso!");
 
-                // Opens the file with its default associated program once it is saved.
-                Process.Start(new ProcessStartInfo
+                // Opens the file with its default associated program once it is saved; without
+                // one, the file stays saved and the user is told so.
+                try
                 {
-                    FileName = sfd.FileName,
-                    UseShellExecute = true
-                });
+                    Process.Start(new ProcessStartInfo
+                    {
+                        FileName = sfd.FileName,
+                        UseShellExecute = true
+                    });
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    System.Windows.MessageBox.Show("O ficheiro foi guardado em:\n" + sfd.FileName + "\n\nNão existe um programa para o abrir.");
+                }
             }
             catch (Exception ex)
             {

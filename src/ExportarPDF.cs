@@ -1212,9 +1212,16 @@ namespace Transportadora_1
         private static void AbrirPreVisualizacao(string caminhoPdf)
         {
             // Only opens a file that exists. UseShellExecute hands it to the PDF viewer associated
-            // with .pdf files.
+            // with .pdf files; without one, the user is told where the file was saved.
             if (string.IsNullOrWhiteSpace(caminhoPdf) || !File.Exists(caminhoPdf)) return;
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = caminhoPdf, UseShellExecute = true });
+            try
+            {
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = caminhoPdf, UseShellExecute = true });
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                MessageBox.Show("O PDF foi guardado em:\n" + caminhoPdf + "\n\nNão existe um programa para o abrir.", "Exportar PDF", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
         }
 
         private static string LimparNomeFicheiro(string texto)

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
+using System.Text.RegularExpressions;
 
 using MySqlConnector;
 
@@ -144,13 +145,13 @@ namespace Transportadora_1
                 return;
 
             string pesquisa =
-                txtPesquisar.Text
+                Regex.Replace(txtPesquisar.Text, @"[\[\]\*%]", "[$0]")
                 .Replace("'", "''");
 
             // DataView.RowFilter uses its own expression syntax, not SQL, so doubling the single
             // quote is what keeps a typed apostrophe from ending the string literal. The LIKE
-            // wildcards '*' and '%' and brackets typed by the user are still read as filter
-            // syntax, so searching for them changes the match rather than finding them literally.
+            // wildcards '*' and '%' and brackets typed by the user are wrapped in brackets, so
+            // they are found literally.
             view.RowFilter =
                 "Cliente LIKE '%" + pesquisa + "%' OR " +
                 "Motorista LIKE '%" + pesquisa + "%' OR " +
@@ -198,10 +199,12 @@ namespace Transportadora_1
             }
 
             // decimal.TryParse uses the current culture, so with a comma decimal separator
-            // "1500,50" parses as 1500.50 while "1500.50" fails or changes meaning. Negative
-            // values and zero are accepted.
+            // "1500,50" parses as 1500.50 while "1500.50" fails. Negative values and zero are
+            // accepted.
             if (!decimal.TryParse(
                 txtValor.Text,
+                FormatoNumero.Estilo(txtValor.Text),
+                System.Globalization.CultureInfo.CurrentCulture,
                 out valor))
             {
                 MessageBox.Show(

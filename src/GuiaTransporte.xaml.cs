@@ -91,8 +91,9 @@ namespace Transportadora_1
                         using (MySqlDataReader r =
                             cmd.ExecuteReader())
                         {
-                            // When the order is missing, the window closes and the method returns
-                            // before the goods load and before the ABRIR audit.
+                            // When the order is missing, the method returns before the goods load
+                            // and before the ABRIR audit, and the window closes from Loaded, once
+                            // the caller has shown it.
                             if (!r.Read())
                             {
                                 MessageBox.Show(
@@ -101,7 +102,7 @@ namespace Transportadora_1
                                     MessageBoxButton.OK,
                                     MessageBoxImage.Warning);
 
-                                Close();
+                                Loaded += (s, e) => Close();
                                 return;
                             }
 

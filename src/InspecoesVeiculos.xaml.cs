@@ -5,6 +5,7 @@ using System.Drawing.Printing;
 using MySqlConnector;
 using System.Windows;
 using System.Windows.Controls;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using Microsoft.Win32;
 
@@ -684,10 +685,11 @@ namespace Transportadora_1
             if (!(gridInspecoes.ItemsSource is DataView vista))
                 return;
 
-            // Apostrophes are doubled so the text cannot end the RowFilter string literal early.
-            // The filter matches the plate anywhere inside it.
+            // Apostrophes are doubled so the text cannot end the RowFilter string literal early,
+            // and [, ], * and % are wrapped in brackets so they match literally. The filter
+            // matches the plate anywhere inside it.
             string texto =
-                txtPesquisar.Text.Replace("'", "''");
+                Regex.Replace(txtPesquisar.Text, @"[\[\]\*%]", "[$0]").Replace("'", "''");
 
             // Reloading the grid creates a new view without this filter, so the list shows all
             // rows again even if the search box still has text.

@@ -139,7 +139,7 @@ namespace Transportadora_1
 
             if (!string.IsNullOrWhiteSpace(txtCusto.Text))
             {
-                if (!decimal.TryParse(txtCusto.Text, out decimal custo))
+                if (!decimal.TryParse(txtCusto.Text, FormatoNumero.Estilo(txtCusto.Text), System.Globalization.CultureInfo.CurrentCulture, out decimal custo))
                 {
                     MessageBox.Show("Digite um custo válido.");
                     return;
@@ -270,7 +270,7 @@ namespace Transportadora_1
 
             if (!string.IsNullOrWhiteSpace(txtCusto.Text))
             {
-                if (!decimal.TryParse(txtCusto.Text, out decimal custo))
+                if (!decimal.TryParse(txtCusto.Text, FormatoNumero.Estilo(txtCusto.Text), System.Globalization.CultureInfo.CurrentCulture, out decimal custo))
                 {
                     MessageBox.Show("Digite um custo válido.");
                     return;
@@ -309,8 +309,7 @@ namespace Transportadora_1
                     int linhas = cmd.ExecuteNonQuery();
 
                     // Zero affected rows means the id no longer exists. In that case nothing is
-                    // committed and no ledger change is made, although the success message below
-                    // still shows.
+                    // committed, no ledger change is made and the user is told so.
                     if (linhas > 0)
                     {
                         // Keeps the ledger in step with the edited cost. A positive cost upserts
@@ -349,6 +348,8 @@ namespace Transportadora_1
                     else
                     {
                         transacao.Rollback();
+                        MessageBox.Show("A manutenção selecionada já não existe.");
+                        return;
                     }
                 }
                 catch
@@ -433,7 +434,7 @@ namespace Transportadora_1
                         cmd.ExecuteNonQuery();
 
                     // If no maintenance row was deleted, the ledger deletion is rolled back as
-                    // well.
+                    // well and the user is told so.
                     if (linhasAfetadas > 0)
                     {
                         transacao.Commit();
@@ -449,6 +450,8 @@ namespace Transportadora_1
                     else
                     {
                         transacao.Rollback();
+                        MessageBox.Show("A manutenção selecionada já não existe.");
+                        return;
                     }
                 }
                 catch

@@ -943,29 +943,45 @@ namespace Transportadora_1
             // fields.
             int id = Convert.ToInt32(row["Id"]);
 
-            using (MySqlConnection connection = Conexao.Abrir())
+            try
             {
-                string sql = @"
-                UPDATE OficinaViaturas
-                SET
-                    Matricula = @Matricula,
-                    Marca = @Marca,
-                    Modelo = @Modelo,
-                    Ano = @Ano,
-                    Proprietario = @Proprietario,
-                    NIF = @NIF,
-                    Telefone = @Telefone,
-                    Email = @Email,
-                    Quilometragem = @Quilometragem,
-                    Observacoes = @Observacoes
-                WHERE Id = @Id;";
-
-                using (MySqlCommand command = new MySqlCommand(sql, connection))
+                using (MySqlConnection connection = Conexao.Abrir())
                 {
-                    command.Parameters.AddWithValue("@Id", id);
-                    PreencherParametrosViatura(command, matricula, ano, km);
-                    command.ExecuteNonQuery();
+                    string sql = @"
+                    UPDATE OficinaViaturas
+                    SET
+                        Matricula = @Matricula,
+                        Marca = @Marca,
+                        Modelo = @Modelo,
+                        Ano = @Ano,
+                        Proprietario = @Proprietario,
+                        NIF = @NIF,
+                        Telefone = @Telefone,
+                        Email = @Email,
+                        Quilometragem = @Quilometragem,
+                        Observacoes = @Observacoes
+                    WHERE Id = @Id;";
+
+                    using (MySqlCommand command = new MySqlCommand(sql, connection))
+                    {
+                        command.Parameters.AddWithValue("@Id", id);
+                        PreencherParametrosViatura(command, matricula, ano, km);
+                        command.ExecuteNonQuery();
+                    }
                 }
+            }
+            catch (MySqlException ex)
+            {
+                // The same duplicate-key numbers as when registering: the plate already belongs to
+                // another workshop vehicle.
+                MessageBox.Show(
+                    ex.Number == 1062 || ex.Number == 2601 || ex.Number == 2627
+                        ? "Já existe uma viatura de oficina com essa matrícula."
+                        : "Erro ao atualizar viatura.\n\n" + ex.Message,
+                    "Oficina",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
             }
 
             AuditoriaService.Registar(
@@ -1126,7 +1142,7 @@ namespace Transportadora_1
 
             if (decimal.TryParse(
                 texto.Trim(),
-                NumberStyles.Number,
+                FormatoNumero.Estilo(texto),
                 CultureInfo.CurrentCulture,
                 out decimal resultado))
             {
@@ -1508,157 +1524,170 @@ namespace Transportadora_1
             if (confirmacao != MessageBoxResult.Yes)
                 return;
 
-            using (MySqlConnection connection =
-                Conexao.Abrir())
+            try
             {
-                // The duplicate check, the income insert and the Faturada flag run in one
-                // transaction. Either the job is recorded as income and marked billed together, or
-                // neither happens.
-                using (MySqlTransaction transaction =
-                    connection.BeginTransaction())
+                using (MySqlConnection connection =
+                    Conexao.Abrir())
                 {
-                    try
+                    // The duplicate check, the income insert and the Faturada flag run in one
+                    // transaction. Either the job is recorded as income and marked billed together, or
+                    // neither happens.
+                    using (MySqlTransaction transaction =
+                        connection.BeginTransaction())
                     {
-                        string sqlVerificar = @"
-                        SELECT COUNT(*)
-                        FROM Financeiro
-                        WHERE OficinaManutencaoId = @ManutencaoId;";
-
-                        using (MySqlCommand commandVerificar =
-                            new MySqlCommand(
-                                sqlVerificar,
-                                connection,
-                                transaction))
-                        {
-                            commandVerificar
-                                .Parameters.Add("@ManutencaoId", MySqlDbType.Int32)
-                                .Value = manutencaoId;
-
-                            int jaExiste =
-                                Convert.ToInt32(
-                                    commandVerificar.ExecuteScalar());
-
-                            // This is a second guard besides the Faturada check above. It refuses
-                            // to post a second income row for the same maintenance, even when the
-                            // grid shows it as not billed. The transaction is rolled back before
-                            // returning, and the using block then disposes it.
-                            if (jaExiste > 0)
-                            {
-                                transaction.Rollback();
-
-                                MessageBox.Show(
-                                    "Já existe um lançamento financeiro para esta manutenção.",
-                                    "Oficina",
-                                    MessageBoxButton.OK,
-                                    MessageBoxImage.Information);
-
-                                return;
-                            }
-                        }
-
-                        string sqlInserir = @"
-                        INSERT INTO Financeiro
-                        (
-                            Tipo,
-                            Descricao,
-                            Valor,
-                            DataLancamento,
-                            Categoria,
-                            Origem,
-                            RotaId,
-                            OficinaManutencaoId
-                        )
-                        VALUES
-                        (
-                            N'Receita',
-                            @Descricao,
-                            @Valor,
-                            CURDATE(),
-                            N'Manutenção/Reparação',
-                            N'Oficina',
-                            NULL,
-                            @ManutencaoId
-                        );";
-
-                        using (MySqlCommand commandInserir =
-                            new MySqlCommand(
-                                sqlInserir,
-                                connection,
-                                transaction))
-                        {
-                            // The description is limited to 300 characters. When the type is
-                            // blank, "Manutenção" is used instead. Example: matricula "AA-00-AA"
-                            // with tipo "Revisão" gives "Oficina - AA-00-AA - Revisão".
-                            commandInserir
-                                .Parameters.Add(
-                                    "@Descricao",
-                                    MySqlDbType.VarChar,
-                                    300)
-                                .Value =
-                                    "Oficina - " +
-                                    matricula +
-                                    " - " +
-                                    (string.IsNullOrWhiteSpace(tipo)
-                                        ? "Manutenção"
-                                        : tipo);
-
-                            MySqlParameter parametroValor =
-                                commandInserir
-                                    .Parameters.Add(
-                                        "@Valor",
-                                        MySqlDbType.Decimal);
-
-                            // Precision 18 and scale 2 send the value with two decimal places, for
-                            // example 123.456 is sent at scale 2.
-                            parametroValor.Precision = 18;
-                            parametroValor.Scale = 2;
-                            parametroValor.Value = valorTotal;
-
-                            commandInserir
-                                .Parameters.Add("@ManutencaoId", MySqlDbType.Int32)
-                                .Value = manutencaoId;
-
-                            commandInserir.ExecuteNonQuery();
-                        }
-
-                        string sqlAtualizar = @"
-                        UPDATE OficinaManutencoes
-                        SET
-                            Faturada = 1,
-                            DataFaturacao = NOW()
-                        WHERE Id = @Id;";
-
-                        using (MySqlCommand commandAtualizar =
-                            new MySqlCommand(
-                                sqlAtualizar,
-                                connection,
-                                transaction))
-                        {
-                            commandAtualizar
-                                .Parameters.Add("@Id", MySqlDbType.Int32)
-                                .Value = manutencaoId;
-
-                            commandAtualizar.ExecuteNonQuery();
-                        }
-
-                        transaction.Commit();
-                    }
-                    catch
-                    {
-                        // The rollback is wrapped in its own try so that a failure while rolling
-                        // back cannot hide the original exception. That original exception is
-                        // rethrown with throw, which keeps its stack.
                         try
                         {
-                            transaction.Rollback();
+                            string sqlVerificar = @"
+                            SELECT COUNT(*)
+                            FROM Financeiro
+                            WHERE OficinaManutencaoId = @ManutencaoId;";
+
+                            using (MySqlCommand commandVerificar =
+                                new MySqlCommand(
+                                    sqlVerificar,
+                                    connection,
+                                    transaction))
+                            {
+                                commandVerificar
+                                    .Parameters.Add("@ManutencaoId", MySqlDbType.Int32)
+                                    .Value = manutencaoId;
+
+                                int jaExiste =
+                                    Convert.ToInt32(
+                                        commandVerificar.ExecuteScalar());
+
+                                // This is a second guard besides the Faturada check above. It refuses
+                                // to post a second income row for the same maintenance, even when the
+                                // grid shows it as not billed. The transaction is rolled back before
+                                // returning, and the using block then disposes it.
+                                if (jaExiste > 0)
+                                {
+                                    transaction.Rollback();
+
+                                    MessageBox.Show(
+                                        "Já existe um lançamento financeiro para esta manutenção.",
+                                        "Oficina",
+                                        MessageBoxButton.OK,
+                                        MessageBoxImage.Information);
+
+                                    return;
+                                }
+                            }
+
+                            string sqlInserir = @"
+                            INSERT INTO Financeiro
+                            (
+                                Tipo,
+                                Descricao,
+                                Valor,
+                                DataLancamento,
+                                Categoria,
+                                Origem,
+                                RotaId,
+                                OficinaManutencaoId
+                            )
+                            VALUES
+                            (
+                                N'Receita',
+                                @Descricao,
+                                @Valor,
+                                CURDATE(),
+                                N'Manutenção/Reparação',
+                                N'Oficina',
+                                NULL,
+                                @ManutencaoId
+                            );";
+
+                            using (MySqlCommand commandInserir =
+                                new MySqlCommand(
+                                    sqlInserir,
+                                    connection,
+                                    transaction))
+                            {
+                                // The description is limited to 300 characters. When the type is
+                                // blank, "Manutenção" is used instead. Example: matricula "AA-00-AA"
+                                // with tipo "Revisão" gives "Oficina - AA-00-AA - Revisão".
+                                commandInserir
+                                    .Parameters.Add(
+                                        "@Descricao",
+                                        MySqlDbType.VarChar,
+                                        300)
+                                    .Value =
+                                        "Oficina - " +
+                                        matricula +
+                                        " - " +
+                                        (string.IsNullOrWhiteSpace(tipo)
+                                            ? "Manutenção"
+                                            : tipo);
+
+                                MySqlParameter parametroValor =
+                                    commandInserir
+                                        .Parameters.Add(
+                                            "@Valor",
+                                            MySqlDbType.Decimal);
+
+                                // Precision 18 and scale 2 send the value with two decimal places, for
+                                // example 123.456 is sent at scale 2.
+                                parametroValor.Precision = 18;
+                                parametroValor.Scale = 2;
+                                parametroValor.Value = valorTotal;
+
+                                commandInserir
+                                    .Parameters.Add("@ManutencaoId", MySqlDbType.Int32)
+                                    .Value = manutencaoId;
+
+                                commandInserir.ExecuteNonQuery();
+                            }
+
+                            string sqlAtualizar = @"
+                            UPDATE OficinaManutencoes
+                            SET
+                                Faturada = 1,
+                                DataFaturacao = NOW()
+                            WHERE Id = @Id;";
+
+                            using (MySqlCommand commandAtualizar =
+                                new MySqlCommand(
+                                    sqlAtualizar,
+                                    connection,
+                                    transaction))
+                            {
+                                commandAtualizar
+                                    .Parameters.Add("@Id", MySqlDbType.Int32)
+                                    .Value = manutencaoId;
+
+                                commandAtualizar.ExecuteNonQuery();
+                            }
+
+                            transaction.Commit();
                         }
                         catch
                         {
-                        }
+                            // The rollback is wrapped in its own try so that a failure while
+                            // rolling back cannot hide the original exception. That original
+                            // exception is rethrown to the catch below, which shows it.
+                            try
+                            {
+                                transaction.Rollback();
+                            }
+                            catch
+                            {
+                            }
 
-                        throw;
+                            throw;
+                        }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Não foi possível faturar a manutenção.\n\n" + ex.Message,
+                    "Oficina",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+
+                return;
             }
 
             // The audit entry is only written after Commit. An exception, or the early return for
@@ -2084,7 +2113,7 @@ namespace Transportadora_1
 
             if (!decimal.TryParse(
                 texto.Trim(),
-                NumberStyles.Number,
+                FormatoNumero.Estilo(texto),
                 CultureInfo.CurrentCulture,
                 out decimal resultado))
             {

@@ -104,9 +104,13 @@ namespace Transportadora_1
                         cmd.ExecuteNonQuery();
                     }
             }
-            catch (MySqlException)
+            catch (MySqlException ex)
             {
-                MessageBox.Show("Não é possível eliminar este cliente porque está associado a uma viatura ou orçamento. Pode desativá-lo.");
+                // 1451 is the refused delete of a row still referenced; any other error is shown
+                // as it is.
+                MessageBox.Show(ex.Number == 1451
+                    ? "Não é possível eliminar este cliente porque está associado a uma viatura ou orçamento. Pode desativá-lo."
+                    : "Não foi possível eliminar o cliente.\n\n" + ex.Message);
                 return;
             }
             AuditoriaService.Registar("Oficina", "ELIMINAR CLIENTE", "Cliente oficina eliminado | " + nome);

@@ -139,6 +139,7 @@ private void btnNovo_Click(object sender, RoutedEventArgs e)
         {
             if (!orcamentoSelecionadoId.HasValue) { MessageBox.Show("Selecione um orçamento."); return; }
             if (cmbManutencao.SelectedValue == null) return;
+            if (!dpData.SelectedDate.HasValue) { MessageBox.Show("Informe a data do orçamento."); return; }
             DataRowView r = cmbManutencao.SelectedItem as DataRowView;
             // Editing re-reads the subtotal from the selected maintenance, so an edited quote
             // picks up any change to the job's ValorTotal since it was created.
@@ -311,7 +312,7 @@ private void btnNovo_Click(object sender, RoutedEventArgs e)
             // Parses first in the current culture, then retries with commas turned into dots under
             // the invariant culture, so "12,50" and "12.50" both read as 12.5; the " €" suffix
             // added by AtualizarValores is stripped first. Anything unparseable counts as 0.
-            if (decimal.TryParse((s ?? "").Replace(" €", "").Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out n)) return n;
+            if (decimal.TryParse((s ?? "").Replace(" €", "").Trim(), FormatoNumero.Estilo(s), System.Globalization.CultureInfo.CurrentCulture, out n)) return n;
             if (decimal.TryParse((s ?? "").Replace(" €", "").Replace(",", ".").Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out n)) return n;
             return 0;
         }

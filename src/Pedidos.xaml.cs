@@ -235,10 +235,14 @@ namespace Transportadora_1
                 }
             }
 
+            // SelectionChanged is detached while the tariff is reselected, so the reload does not
+            // overwrite the rates, base value and IVA that the form holds.
+            cmbTarifa.SelectionChanged -= cmbTarifa_SelectionChanged;
             CarregarTarifas();
 
             if (tarifaSelecionada != null)
                 cmbTarifa.SelectedValue = tarifaSelecionada.Value;
+            cmbTarifa.SelectionChanged += cmbTarifa_SelectionChanged;
 
             // The warehouse location is read again each time the window is activated, because
             // other windows may move the goods of this order.
@@ -1275,9 +1279,9 @@ namespace Transportadora_1
                 anterior["TarifaNome"],
                 tarifaAtual);
 
-            // The stored decimals are normalised with the invariant culture ("12.5"), while the
-            // box holds pt-PT text ("12,5" or "12,50 €"). The money fields therefore usually show
-            // up as changed even when the value is the same.
+            // The stored decimals are normalised with the invariant culture ("12.5"), and the
+            // box's pt-PT text ("12,5" or "12,50 €") is read as a number first, so an unchanged
+            // value is not logged as a change.
             AdicionarAlteracao(
                 alteracoes,
                 "Distância",
@@ -1363,7 +1367,9 @@ namespace Transportadora_1
                 NormalizarValorAuditoria(valorAnterior);
 
             string novo =
-                NormalizarValorAuditoria(valorNovo);
+                valorAnterior is decimal && TentarConverterDecimalFlexivel(Convert.ToString(valorNovo), out decimal numeroNovo)
+                    ? NormalizarValorAuditoria(numeroNovo)
+                    : NormalizarValorAuditoria(valorNovo);
 
             // The comparison is ordinal after trimming, so a difference only in letter case is
             // still recorded as a change.
@@ -1533,14 +1539,14 @@ namespace Transportadora_1
             string estado =
                 ObterEstadoSelecionado();
 
-            // The previous values are read before the transaction, on a separate connection, so
-            // that the change log compares against what was stored before this save. If this read
-            // throws, it happens outside the try block below and is not logged as an edit error.
-            DataRow dadosAnteriores =
-                ObterDadosAnterioresPedido(pedidoId);
-
             try
             {
+                // The previous values are read before the transaction, on a separate connection, so
+                // that the change log compares against what was stored before this save. If this
+                // read throws, the catch below logs and shows it as an edit error.
+                DataRow dadosAnteriores =
+                    ObterDadosAnterioresPedido(pedidoId);
+
                 using (MySqlConnection conexao =
                     Conexao.Abrir())
                 {
@@ -2065,7 +2071,7 @@ namespace Transportadora_1
         /// Tries pt-PT first, where "1.234,5" is 1234,5. Only if that fails does it turn commas
         /// into dots and parse with the invariant culture.
         /// </summary>
-        private bool TentarConverterDecimalFlexivel(
+        private static bool TentarConverterDecimalFlexivel(
             string texto,
             out decimal valor)
         {
@@ -2106,8 +2112,11 @@ namespace Transportadora_1
         MercadoriaPedido ObterMercadoriaDosCampos()
         {
             // The volume is recalculated first, so the value saved always matches the current
-            // dimensions when all three are valid.
+            // dimensions when all three are valid. Otherwise a volume typed by hand is kept.
+            string volumeDigitado = txtVolume.Text;
             CalcularVolumeAutomaticamente();
+            if (string.IsNullOrWhiteSpace(txtVolume.Text))
+                txtVolume.Text = volumeDigitado;
 
             if (string.IsNullOrWhiteSpace(txtDescricaoMercadoria.Text))
             {

@@ -83,7 +83,7 @@ namespace Transportadora_1
 
         /// <summary>
         /// The route is found only among rows already loaded in the grid; if it is missing or has a
-        /// null Id, the user is warned and the window closes.
+        /// null Id, the user is warned and the window closes from Loaded, once it is shown.
         /// </summary>
         private void CarregarRotaNaFicha(int rotaId)
         {
@@ -105,7 +105,7 @@ namespace Transportadora_1
             }
 
             MessageBox.Show("Não foi possível carregar a rota selecionada.", "Rotas", MessageBoxButton.OK, MessageBoxImage.Warning);
-            Close();
+            Loaded += (s, e) => Close();
         }
 
         /// <summary>
@@ -465,12 +465,12 @@ ORDER BY r.Id DESC;";
                 return false;
             }
 
-            // Parsed in the current culture, so in a Portuguese culture "1.234,50" gives 1234.50,
-            // while "1234.50" is read with "." as a group separator.
+            // Parsed in the current culture, so where "." groups digits "1.234,50" gives 1234.50,
+            // while "1234.50" is refused rather than read with "." as a group separator.
             if (!string.IsNullOrWhiteSpace(txtValor.Text) &&
                 !decimal.TryParse(
                     txtValor.Text.Trim(),
-                    NumberStyles.Number,
+                    FormatoNumero.Estilo(txtValor.Text),
                     CultureInfo.CurrentCulture,
                     out valor))
             {
@@ -484,7 +484,7 @@ ORDER BY r.Id DESC;";
             {
                 if (!decimal.TryParse(
                         txtDistancia.Text.Trim(),
-                        NumberStyles.Number,
+                        FormatoNumero.Estilo(txtDistancia.Text),
                         CultureInfo.CurrentCulture,
                         out decimal distanciaLida))
                 {
@@ -869,9 +869,10 @@ ORDER BY r.Id DESC;";
                 if (linhasAfetadas > 0)
                 {
                     AuditoriaService.Registar("Rotas", "EDITAR", "Rota ID " + id.ToString() + " alterada | " + detalheAlteracoesRota);
-                    // Reloading replaces the grid source and drops the selection, so a second
-                    // Editar needs the row selected again.
+                    // Reloading replaces the grid source and drops the selection, so the route is
+                    // selected again for the next Editar; the grid is hidden in this form.
                     CarregarRotas();
+                    CarregarRotaNaFicha(id);
 
                     MessageBox.Show(
                         "Rota atualizada com sucesso!",
@@ -951,7 +952,9 @@ ORDER BY r.Id DESC;";
                         {
                             AuditoriaService.Registar("Rotas", "ELIMINAR", string.Format("Rota operacional eliminada. ID: {0}", id));
                             CarregarRotas();
-                            btnNovo_Click(null, null);
+                            // In the list the editor is hidden, and Novo would open a new form.
+                            if (modoFichaSeparada)
+                                btnNovo_Click(null, null);
 
                             MessageBox.Show(
                                 "Rota excluída com sucesso!",

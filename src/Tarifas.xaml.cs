@@ -439,19 +439,19 @@ namespace Transportadora_1
 
             int idTarifa = tarifaSelecionadaId.Value;
 
-            DataRow anterior =
-                ObterDadosAnterioresTarifa(idTarifa);
-
-            string detalhes =
-                ConstruirDetalheAlteracoesTarifa(
-                    anterior,
-                    valorBase,
-                    valorKm,
-                    valorKg,
-                    iva);
-
             try
             {
+                DataRow anterior =
+                    ObterDadosAnterioresTarifa(idTarifa);
+
+                string detalhes =
+                    ConstruirDetalheAlteracoesTarifa(
+                        anterior,
+                        valorBase,
+                        valorKm,
+                        valorKg,
+                        iva);
+
                 using (MySqlConnection conn = Conexao.Abrir())
                 using (MySqlCommand cmd = new MySqlCommand(@"
                         UPDATE Tarifas
@@ -476,7 +476,18 @@ namespace Transportadora_1
                         valorKg,
                         iva);
 
-                    cmd.ExecuteNonQuery();
+                    // A rate deleted meanwhile matches no row: nothing is logged or reported as
+                    // saved.
+                    if (cmd.ExecuteNonQuery() == 0)
+                    {
+                        MessageBox.Show(
+                            "A tarifa selecionada já não existe.",
+                            "Tarifas",
+                            MessageBoxButton.OK,
+                            MessageBoxImage.Warning);
+
+                        return;
+                    }
                 }
 
                 AuditoriaService.Registar(

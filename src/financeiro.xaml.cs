@@ -357,10 +357,10 @@ namespace Transportadora_1
                 return false;
             }
 
-            // The value is parsed with the current culture, so in a pt-PT culture "1.234,50" reads
-            // as 1234.50. The grid's N2 text reparses the same way. Negative and zero values are
-            // accepted.
-            if (!decimal.TryParse(txtValor.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out valor))
+            // The value is parsed with the current culture, so where "." groups digits "1.234,50"
+            // reads as 1234.50 and "12.5" is refused. The grid's N2 text reparses the same way.
+            // Negative and zero values are accepted.
+            if (!decimal.TryParse(txtValor.Text, FormatoNumero.Estilo(txtValor.Text), CultureInfo.CurrentCulture, out valor))
             {
                 MessageBox.Show("Introduza um valor válido.");
                 txtValor.Focus();
