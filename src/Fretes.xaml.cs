@@ -309,52 +309,60 @@ namespace Transportadora_1
 
             int resultado;
 
-            using (MySqlConnection conexao = Conexao.Abrir())
+            try
             {
-                string sql = @"INSERT INTO Fretes
-                               (ClienteId, MotoristaId, VeiculoId, RotaId, DataFrete, Valor, Status)
-                               VALUES
-                               (@ClienteId, @MotoristaId, @VeiculoId, @RotaId, @DataFrete, @Valor, @Status)";
+                using (MySqlConnection conexao = Conexao.Abrir())
+                {
+                    string sql = @"INSERT INTO Fretes
+                                   (ClienteId, MotoristaId, VeiculoId, RotaId, DataFrete, Valor, Status)
+                                   VALUES
+                                   (@ClienteId, @MotoristaId, @VeiculoId, @RotaId, @DataFrete, @Valor, @Status)";
 
-                MySqlCommand comando =
-                    new MySqlCommand(sql, conexao);
+                    MySqlCommand comando =
+                        new MySqlCommand(sql, conexao);
 
-                comando.Parameters.AddWithValue(
-                    "@ClienteId",
-                    cmbCliente.SelectedValue
-                );
+                    comando.Parameters.AddWithValue(
+                        "@ClienteId",
+                        cmbCliente.SelectedValue
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@MotoristaId",
-                    cmbMotorista.SelectedValue
-                );
+                    comando.Parameters.AddWithValue(
+                        "@MotoristaId",
+                        cmbMotorista.SelectedValue
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@VeiculoId",
-                    cmbVeiculo.SelectedValue
-                );
+                    comando.Parameters.AddWithValue(
+                        "@VeiculoId",
+                        cmbVeiculo.SelectedValue
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@RotaId",
-                    cmbRota.SelectedValue
-                );
+                    comando.Parameters.AddWithValue(
+                        "@RotaId",
+                        cmbRota.SelectedValue
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@DataFrete",
-                    dataFrete
-                );
+                    comando.Parameters.AddWithValue(
+                        "@DataFrete",
+                        dataFrete
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@Valor",
-                    valor
-                );
+                    comando.Parameters.AddWithValue(
+                        "@Valor",
+                        valor
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@Status",
-                    status
-                );
+                    comando.Parameters.AddWithValue(
+                        "@Status",
+                        status
+                    );
 
-                resultado = comando.ExecuteNonQuery();
+                    resultado = comando.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Não foi possível guardar a entrega.\n\n" + ex.Message);
+                return;
             }
 
             // The audit entry and reload happen only when a row was written. Nothing is logged if
@@ -444,62 +452,70 @@ namespace Transportadora_1
 
             int resultado;
 
-            using (MySqlConnection conexao = Conexao.Abrir())
+            try
             {
-                string sql = @"UPDATE Fretes
-                               SET ClienteId=@ClienteId,
-                                   MotoristaId=@MotoristaId,
-                                   VeiculoId=@VeiculoId,
-                                   RotaId=@RotaId,
-                                   DataFrete=@DataFrete,
-                                   Valor=@Valor,
-                                   Status=@Status
-                               WHERE Id=@Id";
+                using (MySqlConnection conexao = Conexao.Abrir())
+                {
+                    string sql = @"UPDATE Fretes
+                                   SET ClienteId=@ClienteId,
+                                       MotoristaId=@MotoristaId,
+                                       VeiculoId=@VeiculoId,
+                                       RotaId=@RotaId,
+                                       DataFrete=@DataFrete,
+                                       Valor=@Valor,
+                                       Status=@Status
+                                   WHERE Id=@Id";
 
-                MySqlCommand comando =
-                    new MySqlCommand(sql, conexao);
+                    MySqlCommand comando =
+                        new MySqlCommand(sql, conexao);
 
-                comando.Parameters.AddWithValue(
-                    "@Id",
-                    id
-                );
+                    comando.Parameters.AddWithValue(
+                        "@Id",
+                        id
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@ClienteId",
-                    cmbCliente.SelectedValue
-                );
+                    comando.Parameters.AddWithValue(
+                        "@ClienteId",
+                        cmbCliente.SelectedValue
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@MotoristaId",
-                    cmbMotorista.SelectedValue
-                );
+                    comando.Parameters.AddWithValue(
+                        "@MotoristaId",
+                        cmbMotorista.SelectedValue
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@VeiculoId",
-                    cmbVeiculo.SelectedValue
-                );
+                    comando.Parameters.AddWithValue(
+                        "@VeiculoId",
+                        cmbVeiculo.SelectedValue
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@RotaId",
-                    cmbRota.SelectedValue
-                );
+                    comando.Parameters.AddWithValue(
+                        "@RotaId",
+                        cmbRota.SelectedValue
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@DataFrete",
-                    dataFrete
-                );
+                    comando.Parameters.AddWithValue(
+                        "@DataFrete",
+                        dataFrete
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@Valor",
-                    valor
-                );
+                    comando.Parameters.AddWithValue(
+                        "@Valor",
+                        valor
+                    );
 
-                comando.Parameters.AddWithValue(
-                    "@Status",
-                    status
-                );
+                    comando.Parameters.AddWithValue(
+                        "@Status",
+                        status
+                    );
 
-                resultado = comando.ExecuteNonQuery();
+                    resultado = comando.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Não foi possível atualizar a entrega.\n\n" + ex.Message);
+                return;
             }
 
             if (resultado > 0)
@@ -582,19 +598,27 @@ namespace Transportadora_1
 
             int resultado;
 
-            using (MySqlConnection conexao = Conexao.Abrir())
+            try
             {
-                string sql = "DELETE FROM Fretes WHERE Id=@Id";
+                using (MySqlConnection conexao = Conexao.Abrir())
+                {
+                    string sql = "DELETE FROM Fretes WHERE Id=@Id";
 
-                MySqlCommand comando =
-                    new MySqlCommand(sql, conexao);
+                    MySqlCommand comando =
+                        new MySqlCommand(sql, conexao);
 
-                comando.Parameters.AddWithValue(
-                    "@Id",
-                    id
-                );
+                    comando.Parameters.AddWithValue(
+                        "@Id",
+                        id
+                    );
 
-                resultado = comando.ExecuteNonQuery();
+                    resultado = comando.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Não foi possível excluir a entrega.\n\n" + ex.Message);
+                return;
             }
 
             if (resultado > 0)

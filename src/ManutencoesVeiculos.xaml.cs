@@ -148,71 +148,79 @@ namespace Transportadora_1
                 custoManutencao = custo;
             }
 
-            using (MySqlConnection con = Conexao.Abrir())
-            using (MySqlTransaction transacao = con.BeginTransaction())
+            try
             {
-                try
+                using (MySqlConnection con = Conexao.Abrir())
+                using (MySqlTransaction transacao = con.BeginTransaction())
                 {
-                    string sql = @"
-                        INSERT INTO ManutencoesVeiculos
-                        (VeiculoId, DataManutencao, Tipo, Quilometragem, Custo, ProximaManutencao, Observacoes)
-                        VALUES
-                        (@VeiculoId, @DataManutencao, @Tipo, @Quilometragem, @Custo, @ProximaManutencao, @Observacoes);
-                        SELECT LAST_INSERT_ID();";
-
-                    MySqlCommand cmd = new MySqlCommand(sql, con, transacao);
-
-                    cmd.Parameters.AddWithValue("@VeiculoId", cmbVeiculo.SelectedValue);
-                    cmd.Parameters.AddWithValue("@DataManutencao", dpDataManutencao.SelectedDate.Value);
-                    cmd.Parameters.AddWithValue("@Tipo", txtTipo.Text);
-                    cmd.Parameters.AddWithValue("@Quilometragem", (object)quilometragem ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@Custo", (object)custoManutencao ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@ProximaManutencao", (object)dpProximaManutencao.SelectedDate ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@Observacoes", string.IsNullOrWhiteSpace(txtObservacoes.Text) ? (object)DBNull.Value : txtObservacoes.Text);
-
-                    // The new maintenance id is read back in the same statement, so the ledger row
-                    // can reference it before commit.
-                    int manutencaoId = Convert.ToInt32(cmd.ExecuteScalar());
-
-                    // The ledger entry is created only for a positive cost. A zero, negative or
-                    // empty cost records the maintenance with no expense, which the grid shows as
-                    // 'Sem custo'.
-                    if (custoManutencao.HasValue && custoManutencao.Value > 0)
+                    try
                     {
-                        CriarOuAtualizarLancamentoFinanceiro(
-                            con,
-                            transacao,
-                            manutencaoId,
-                            cmbVeiculo.Text,
-                            txtTipo.Text.Trim(),
-                            custoManutencao.Value,
-                            dpDataManutencao.SelectedDate.Value
+                        string sql = @"
+                            INSERT INTO ManutencoesVeiculos
+                            (VeiculoId, DataManutencao, Tipo, Quilometragem, Custo, ProximaManutencao, Observacoes)
+                            VALUES
+                            (@VeiculoId, @DataManutencao, @Tipo, @Quilometragem, @Custo, @ProximaManutencao, @Observacoes);
+                            SELECT LAST_INSERT_ID();";
+
+                        MySqlCommand cmd = new MySqlCommand(sql, con, transacao);
+
+                        cmd.Parameters.AddWithValue("@VeiculoId", cmbVeiculo.SelectedValue);
+                        cmd.Parameters.AddWithValue("@DataManutencao", dpDataManutencao.SelectedDate.Value);
+                        cmd.Parameters.AddWithValue("@Tipo", txtTipo.Text);
+                        cmd.Parameters.AddWithValue("@Quilometragem", (object)quilometragem ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@Custo", (object)custoManutencao ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@ProximaManutencao", (object)dpProximaManutencao.SelectedDate ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@Observacoes", string.IsNullOrWhiteSpace(txtObservacoes.Text) ? (object)DBNull.Value : txtObservacoes.Text);
+
+                        // The new maintenance id is read back in the same statement, so the ledger row
+                        // can reference it before commit.
+                        int manutencaoId = Convert.ToInt32(cmd.ExecuteScalar());
+
+                        // The ledger entry is created only for a positive cost. A zero, negative or
+                        // empty cost records the maintenance with no expense, which the grid shows as
+                        // 'Sem custo'.
+                        if (custoManutencao.HasValue && custoManutencao.Value > 0)
+                        {
+                            CriarOuAtualizarLancamentoFinanceiro(
+                                con,
+                                transacao,
+                                manutencaoId,
+                                cmbVeiculo.Text,
+                                txtTipo.Text.Trim(),
+                                custoManutencao.Value,
+                                dpDataManutencao.SelectedDate.Value
+                            );
+                        }
+
+                        // The audit entry is written after commit, so a failed insert never leaves an
+                        // audit trace. It is still inside the try, though, so an audit failure
+                        // triggers a rollback attempt on an already-committed transaction.
+                        transacao.Commit();
+
+                        AuditoriaService.Registar(
+                            "Manutenções",
+                            "INSERIR",
+                            "Manutenção registada. Veículo: " + cmbVeiculo.Text + "; " +
+                            $"Data: {dpDataManutencao.SelectedDate.Value:dd/MM/yyyy}; " +
+                            "Tipo: " + txtTipo.Text.Trim() + "; " +
+                            "Quilometragem: " + (quilometragem.HasValue ? quilometragem.Value.ToString() : "Não informada") + "; " +
+                            "Custo: " + (custoManutencao.HasValue ? custoManutencao.Value.ToString("C") : "Não informado") + "; " +
+                            "Financeiro: " + ((custoManutencao.HasValue && custoManutencao.Value > 0) ? "lançado em Veículos" : "sem lançamento") + "."
                         );
                     }
-
-                    // The audit entry is written after commit, so a failed insert never leaves an
-                    // audit trace. It is still inside the try, though, so an audit failure
-                    // triggers a rollback attempt on an already-committed transaction.
-                    transacao.Commit();
-
-                    AuditoriaService.Registar(
-                        "Manutenções",
-                        "INSERIR",
-                        "Manutenção registada. Veículo: " + cmbVeiculo.Text + "; " +
-                        $"Data: {dpDataManutencao.SelectedDate.Value:dd/MM/yyyy}; " +
-                        "Tipo: " + txtTipo.Text.Trim() + "; " +
-                        "Quilometragem: " + (quilometragem.HasValue ? quilometragem.Value.ToString() : "Não informada") + "; " +
-                        "Custo: " + (custoManutencao.HasValue ? custoManutencao.Value.ToString("C") : "Não informado") + "; " +
-                        "Financeiro: " + ((custoManutencao.HasValue && custoManutencao.Value > 0) ? "lançado em Veículos" : "sem lançamento") + "."
-                    );
+                    catch
+                    {
+                        // The rollback is wrapped so that a failing rollback does not hide the
+                        // original exception, which is rethrown.
+                        try { transacao.Rollback(); } catch { }
+                        throw;
+                    }
                 }
-                catch
-                {
-                    // The rollback is wrapped so that a failing rollback does not hide the
-                    // original exception, which is rethrown.
-                    try { transacao.Rollback(); } catch { }
-                    throw;
-                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Não foi possível registar a manutenção.\n\n" + ex.Message);
+                return;
             }
 
             CarregarManutencoes();
@@ -279,84 +287,92 @@ namespace Transportadora_1
                 custoManutencao = custo;
             }
 
-            using (MySqlConnection con = Conexao.Abrir())
-            using (MySqlTransaction transacao = con.BeginTransaction())
+            try
             {
-                try
+                using (MySqlConnection con = Conexao.Abrir())
+                using (MySqlTransaction transacao = con.BeginTransaction())
                 {
-                    string sql = @"
-                        UPDATE ManutencoesVeiculos
-                        SET VeiculoId=@VeiculoId,
-                            DataManutencao=@DataManutencao,
-                            Tipo=@Tipo,
-                            Quilometragem=@Quilometragem,
-                            Custo=@Custo,
-                            ProximaManutencao=@ProximaManutencao,
-                            Observacoes=@Observacoes
-                        WHERE Id=@Id";
-
-                    MySqlCommand cmd = new MySqlCommand(sql, con, transacao);
-
-                    cmd.Parameters.AddWithValue("@Id", id);
-                    cmd.Parameters.AddWithValue("@VeiculoId", cmbVeiculo.SelectedValue);
-                    cmd.Parameters.AddWithValue("@DataManutencao", dpDataManutencao.SelectedDate.Value);
-                    cmd.Parameters.AddWithValue("@Tipo", txtTipo.Text);
-                    cmd.Parameters.AddWithValue("@Quilometragem", (object)quilometragem ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@Custo", (object)custoManutencao ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@ProximaManutencao", (object)dpProximaManutencao.SelectedDate ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@Observacoes", string.IsNullOrWhiteSpace(txtObservacoes.Text) ? (object)DBNull.Value : txtObservacoes.Text);
-
-                    int linhas = cmd.ExecuteNonQuery();
-
-                    // Zero affected rows means the id no longer exists. In that case nothing is
-                    // committed, no ledger change is made and the user is told so.
-                    if (linhas > 0)
+                    try
                     {
-                        // Keeps the ledger in step with the edited cost. A positive cost upserts
-                        // the expense, and any other cost deletes it, so an expense never outlives
-                        // its cost.
-                        if (custoManutencao.HasValue && custoManutencao.Value > 0)
+                        string sql = @"
+                            UPDATE ManutencoesVeiculos
+                            SET VeiculoId=@VeiculoId,
+                                DataManutencao=@DataManutencao,
+                                Tipo=@Tipo,
+                                Quilometragem=@Quilometragem,
+                                Custo=@Custo,
+                                ProximaManutencao=@ProximaManutencao,
+                                Observacoes=@Observacoes
+                            WHERE Id=@Id";
+
+                        MySqlCommand cmd = new MySqlCommand(sql, con, transacao);
+
+                        cmd.Parameters.AddWithValue("@Id", id);
+                        cmd.Parameters.AddWithValue("@VeiculoId", cmbVeiculo.SelectedValue);
+                        cmd.Parameters.AddWithValue("@DataManutencao", dpDataManutencao.SelectedDate.Value);
+                        cmd.Parameters.AddWithValue("@Tipo", txtTipo.Text);
+                        cmd.Parameters.AddWithValue("@Quilometragem", (object)quilometragem ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@Custo", (object)custoManutencao ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@ProximaManutencao", (object)dpProximaManutencao.SelectedDate ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@Observacoes", string.IsNullOrWhiteSpace(txtObservacoes.Text) ? (object)DBNull.Value : txtObservacoes.Text);
+
+                        int linhas = cmd.ExecuteNonQuery();
+
+                        // Zero affected rows means the id no longer exists. In that case nothing is
+                        // committed, no ledger change is made and the user is told so.
+                        if (linhas > 0)
                         {
-                            CriarOuAtualizarLancamentoFinanceiro(
-                                con,
-                                transacao,
-                                id,
-                                cmbVeiculo.Text,
-                                txtTipo.Text.Trim(),
-                                custoManutencao.Value,
-                                dpDataManutencao.SelectedDate.Value
+                            // Keeps the ledger in step with the edited cost. A positive cost upserts
+                            // the expense, and any other cost deletes it, so an expense never outlives
+                            // its cost.
+                            if (custoManutencao.HasValue && custoManutencao.Value > 0)
+                            {
+                                CriarOuAtualizarLancamentoFinanceiro(
+                                    con,
+                                    transacao,
+                                    id,
+                                    cmbVeiculo.Text,
+                                    txtTipo.Text.Trim(),
+                                    custoManutencao.Value,
+                                    dpDataManutencao.SelectedDate.Value
+                                );
+                            }
+                            else
+                            {
+                                EliminarLancamentoFinanceiro(con, transacao, id);
+                            }
+
+                            transacao.Commit();
+
+                            AuditoriaService.Registar(
+                                "Manutenções",
+                                "EDITAR",
+                                $"Manutenção atualizada. ID: {id}; Veículo: {cmbVeiculo.Text}; " +
+                                $"Data: {dpDataManutencao.SelectedDate.Value:dd/MM/yyyy}; " +
+                                "Tipo: " + txtTipo.Text.Trim() + "; " +
+                                "Quilometragem: " + (quilometragem.HasValue ? quilometragem.Value.ToString() : "Não informada") + "; " +
+                                "Custo: " + (custoManutencao.HasValue ? custoManutencao.Value.ToString("C") : "Não informado") + "; " +
+                                "Financeiro: " + ((custoManutencao.HasValue && custoManutencao.Value > 0) ? "atualizado em Veículos" : "lançamento removido") + "."
                             );
                         }
                         else
                         {
-                            EliminarLancamentoFinanceiro(con, transacao, id);
+                            transacao.Rollback();
+                            MessageBox.Show("A manutenção selecionada já não existe.");
+                            return;
                         }
-
-                        transacao.Commit();
-
-                        AuditoriaService.Registar(
-                            "Manutenções",
-                            "EDITAR",
-                            $"Manutenção atualizada. ID: {id}; Veículo: {cmbVeiculo.Text}; " +
-                            $"Data: {dpDataManutencao.SelectedDate.Value:dd/MM/yyyy}; " +
-                            "Tipo: " + txtTipo.Text.Trim() + "; " +
-                            "Quilometragem: " + (quilometragem.HasValue ? quilometragem.Value.ToString() : "Não informada") + "; " +
-                            "Custo: " + (custoManutencao.HasValue ? custoManutencao.Value.ToString("C") : "Não informado") + "; " +
-                            "Financeiro: " + ((custoManutencao.HasValue && custoManutencao.Value > 0) ? "atualizado em Veículos" : "lançamento removido") + "."
-                        );
                     }
-                    else
+                    catch
                     {
-                        transacao.Rollback();
-                        MessageBox.Show("A manutenção selecionada já não existe.");
-                        return;
+                        try { transacao.Rollback(); } catch { }
+                        throw;
                     }
                 }
-                catch
-                {
-                    try { transacao.Rollback(); } catch { }
-                    throw;
-                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Não foi possível atualizar a manutenção.\n\n" + ex.Message);
+                return;
             }
 
             CarregarManutencoes();
@@ -403,69 +419,77 @@ namespace Transportadora_1
             if (resultado == MessageBoxResult.No)
                 return;
 
-            using (MySqlConnection con =
-                Conexao.Abrir())
-            using (MySqlTransaction transacao =
-                con.BeginTransaction())
+            try
             {
-                try
-                {
-                    // The linked ledger row is removed first, inside the same transaction, so the
-                    // ledger row is never left pointing at a missing maintenance.
-                    EliminarLancamentoFinanceiro(
-                        con,
-                        transacao,
-                        id
-                    );
-
-                    string sql =
-                        @"DELETE FROM ManutencoesVeiculos
-                          WHERE Id=@Id";
-
-                    MySqlCommand cmd =
-                        new MySqlCommand(sql, con, transacao);
-
-                    cmd.Parameters.AddWithValue(
-                        "@Id",
-                        id
-                    );
-
-                    int linhasAfetadas =
-                        cmd.ExecuteNonQuery();
-
-                    // If no maintenance row was deleted, the ledger deletion is rolled back as
-                    // well and the user is told so.
-                    if (linhasAfetadas > 0)
-                    {
-                        transacao.Commit();
-
-                        AuditoriaService.Registar(
-                            "Manutenções",
-                            "ELIMINAR",
-                            $"Manutenção eliminada. ID: {id}; Veículo: {veiculo}; " +
-                            $"Data: {dataManutencao:dd/MM/yyyy}; Tipo: {tipoManutencao}; " +
-                            "Lançamento financeiro associado eliminado."
-                        );
-                    }
-                    else
-                    {
-                        transacao.Rollback();
-                        MessageBox.Show("A manutenção selecionada já não existe.");
-                        return;
-                    }
-                }
-                catch
+                using (MySqlConnection con =
+                    Conexao.Abrir())
+                using (MySqlTransaction transacao =
+                    con.BeginTransaction())
                 {
                     try
                     {
-                        transacao.Rollback();
+                        // The linked ledger row is removed first, inside the same transaction, so the
+                        // ledger row is never left pointing at a missing maintenance.
+                        EliminarLancamentoFinanceiro(
+                            con,
+                            transacao,
+                            id
+                        );
+
+                        string sql =
+                            @"DELETE FROM ManutencoesVeiculos
+                              WHERE Id=@Id";
+
+                        MySqlCommand cmd =
+                            new MySqlCommand(sql, con, transacao);
+
+                        cmd.Parameters.AddWithValue(
+                            "@Id",
+                            id
+                        );
+
+                        int linhasAfetadas =
+                            cmd.ExecuteNonQuery();
+
+                        // If no maintenance row was deleted, the ledger deletion is rolled back as
+                        // well and the user is told so.
+                        if (linhasAfetadas > 0)
+                        {
+                            transacao.Commit();
+
+                            AuditoriaService.Registar(
+                                "Manutenções",
+                                "ELIMINAR",
+                                $"Manutenção eliminada. ID: {id}; Veículo: {veiculo}; " +
+                                $"Data: {dataManutencao:dd/MM/yyyy}; Tipo: {tipoManutencao}; " +
+                                "Lançamento financeiro associado eliminado."
+                            );
+                        }
+                        else
+                        {
+                            transacao.Rollback();
+                            MessageBox.Show("A manutenção selecionada já não existe.");
+                            return;
+                        }
                     }
                     catch
                     {
-                    }
+                        try
+                        {
+                            transacao.Rollback();
+                        }
+                        catch
+                        {
+                        }
 
-                    throw;
+                        throw;
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Não foi possível excluir a manutenção.\n\n" + ex.Message);
+                return;
             }
 
             CarregarManutencoes();

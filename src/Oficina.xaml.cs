@@ -377,41 +377,53 @@ namespace Transportadora_1
                 Convert.ToInt32(
                     cmbManutencaoPeca.SelectedValue);
 
-            using (MySqlConnection connection =
-                Conexao.Abrir())
+            try
             {
-                string sql = @"
-                INSERT INTO OficinaManutencaoPecas
-                (
-                    OficinaManutencaoId,
-                    Referencia,
-                    Descricao,
-                    Quantidade,
-                    PrecoUnitario,
-                    Observacoes
-                )
-                VALUES
-                (
-                    @OficinaManutencaoId,
-                    @Referencia,
-                    @Descricao,
-                    @Quantidade,
-                    @PrecoUnitario,
-                    @Observacoes
-                );";
-
-                using (MySqlCommand command =
-                    new MySqlCommand(sql, connection))
+                using (MySqlConnection connection =
+                    Conexao.Abrir())
                 {
-                    PreencherParametrosPeca(
-                        command,
-                        manutencaoId,
-                        descricao,
-                        quantidade.Value,
-                        preco.Value);
+                    string sql = @"
+                    INSERT INTO OficinaManutencaoPecas
+                    (
+                        OficinaManutencaoId,
+                        Referencia,
+                        Descricao,
+                        Quantidade,
+                        PrecoUnitario,
+                        Observacoes
+                    )
+                    VALUES
+                    (
+                        @OficinaManutencaoId,
+                        @Referencia,
+                        @Descricao,
+                        @Quantidade,
+                        @PrecoUnitario,
+                        @Observacoes
+                    );";
 
-                    command.ExecuteNonQuery();
+                    using (MySqlCommand command =
+                        new MySqlCommand(sql, connection))
+                    {
+                        PreencherParametrosPeca(
+                            command,
+                            manutencaoId,
+                            descricao,
+                            quantidade.Value,
+                            preco.Value);
+
+                        command.ExecuteNonQuery();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Não foi possível guardar a peça.\n\n" + ex.Message,
+                    "Oficina",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
             }
 
             // The part is stored first and then the parent total is refreshed. The reverse order
@@ -516,36 +528,48 @@ namespace Transportadora_1
                 Convert.ToInt32(
                     cmbManutencaoPeca.SelectedValue);
 
-            using (MySqlConnection connection =
-                Conexao.Abrir())
+            try
             {
-                string sql = @"
-                UPDATE OficinaManutencaoPecas
-                SET
-                    OficinaManutencaoId = @OficinaManutencaoId,
-                    Referencia = @Referencia,
-                    Descricao = @Descricao,
-                    Quantidade = @Quantidade,
-                    PrecoUnitario = @PrecoUnitario,
-                    Observacoes = @Observacoes
-                WHERE Id = @Id;";
-
-                using (MySqlCommand command =
-                    new MySqlCommand(sql, connection))
+                using (MySqlConnection connection =
+                    Conexao.Abrir())
                 {
-                    command.Parameters.AddWithValue(
-                        "@Id",
-                        pecaId);
+                    string sql = @"
+                    UPDATE OficinaManutencaoPecas
+                    SET
+                        OficinaManutencaoId = @OficinaManutencaoId,
+                        Referencia = @Referencia,
+                        Descricao = @Descricao,
+                        Quantidade = @Quantidade,
+                        PrecoUnitario = @PrecoUnitario,
+                        Observacoes = @Observacoes
+                    WHERE Id = @Id;";
 
-                    PreencherParametrosPeca(
-                        command,
-                        manutencaoNovaId,
-                        descricao,
-                        quantidade.Value,
-                        preco.Value);
+                    using (MySqlCommand command =
+                        new MySqlCommand(sql, connection))
+                    {
+                        command.Parameters.AddWithValue(
+                            "@Id",
+                            pecaId);
 
-                    command.ExecuteNonQuery();
+                        PreencherParametrosPeca(
+                            command,
+                            manutencaoNovaId,
+                            descricao,
+                            quantidade.Value,
+                            preco.Value);
+
+                        command.ExecuteNonQuery();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Não foi possível atualizar a peça.\n\n" + ex.Message,
+                    "Oficina",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
             }
 
             // The old job is always resynced, because the part may have moved away from it. The
@@ -615,20 +639,32 @@ namespace Transportadora_1
             if (resultado != MessageBoxResult.Yes)
                 return;
 
-            using (MySqlConnection connection =
-                Conexao.Abrir())
+            try
             {
-                using (MySqlCommand command =
-                    new MySqlCommand(
-                        "DELETE FROM OficinaManutencaoPecas WHERE Id = @Id;",
-                        connection))
+                using (MySqlConnection connection =
+                    Conexao.Abrir())
                 {
-                    command.Parameters.AddWithValue(
-                        "@Id",
-                        pecaId);
+                    using (MySqlCommand command =
+                        new MySqlCommand(
+                            "DELETE FROM OficinaManutencaoPecas WHERE Id = @Id;",
+                            connection))
+                    {
+                        command.Parameters.AddWithValue(
+                            "@Id",
+                            pecaId);
 
-                    command.ExecuteNonQuery();
+                        command.ExecuteNonQuery();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Não foi possível eliminar a peça.\n\n" + ex.Message,
+                    "Oficina",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
             }
 
             SincronizarValorPecasManutencao(
@@ -1305,46 +1341,58 @@ namespace Transportadora_1
 
             string estado = ObterComboTexto(cmbEstadoManutencao);
 
-            using (MySqlConnection connection = Conexao.Abrir())
+            try
             {
-                string sql = @"
-                INSERT INTO OficinaManutencoes
-                (
-                    OficinaViaturaId,
-                    DataEntrada,
-                    DataSaida,
-                    Quilometragem,
-                    Tipo,
-                    Descricao,
-                    Estado,
-                    ValorPecas,
-                    ValorMaoObra,
-                    ValorOutros,
-                    Observacoes
-                )
-                VALUES
-                (
-                    @OficinaViaturaId,
-                    @DataEntrada,
-                    @DataSaida,
-                    @Quilometragem,
-                    @Tipo,
-                    @Descricao,
-                    @Estado,
-                    @ValorPecas,
-                    @ValorMaoObra,
-                    @ValorOutros,
-                    @Observacoes
-                );";
-
-                using (MySqlCommand command = new MySqlCommand(sql, connection))
+                using (MySqlConnection connection = Conexao.Abrir())
                 {
-                    PreencherParametrosManutencao(command,
-                        Convert.ToInt32(cmbViaturaManutencao.SelectedValue),
-                        tipo, estado, km, pecas.Value, maoObra.Value, outros.Value);
+                    string sql = @"
+                    INSERT INTO OficinaManutencoes
+                    (
+                        OficinaViaturaId,
+                        DataEntrada,
+                        DataSaida,
+                        Quilometragem,
+                        Tipo,
+                        Descricao,
+                        Estado,
+                        ValorPecas,
+                        ValorMaoObra,
+                        ValorOutros,
+                        Observacoes
+                    )
+                    VALUES
+                    (
+                        @OficinaViaturaId,
+                        @DataEntrada,
+                        @DataSaida,
+                        @Quilometragem,
+                        @Tipo,
+                        @Descricao,
+                        @Estado,
+                        @ValorPecas,
+                        @ValorMaoObra,
+                        @ValorOutros,
+                        @Observacoes
+                    );";
 
-                    command.ExecuteNonQuery();
+                    using (MySqlCommand command = new MySqlCommand(sql, connection))
+                    {
+                        PreencherParametrosManutencao(command,
+                            Convert.ToInt32(cmbViaturaManutencao.SelectedValue),
+                            tipo, estado, km, pecas.Value, maoObra.Value, outros.Value);
+
+                        command.ExecuteNonQuery();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Não foi possível guardar a manutenção.\n\n" + ex.Message,
+                    "Oficina",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
             }
 
             decimal total = pecas.Value + maoObra.Value + outros.Value;
@@ -1403,34 +1451,46 @@ namespace Transportadora_1
             int id = Convert.ToInt32(row["Id"]);
             string estado = ObterComboTexto(cmbEstadoManutencao);
 
-            using (MySqlConnection connection = Conexao.Abrir())
+            try
             {
-                string sql = @"
-                UPDATE OficinaManutencoes
-                SET
-                    OficinaViaturaId = @OficinaViaturaId,
-                    DataEntrada = @DataEntrada,
-                    DataSaida = @DataSaida,
-                    Quilometragem = @Quilometragem,
-                    Tipo = @Tipo,
-                    Descricao = @Descricao,
-                    Estado = @Estado,
-                    ValorPecas = @ValorPecas,
-                    ValorMaoObra = @ValorMaoObra,
-                    ValorOutros = @ValorOutros,
-                    Observacoes = @Observacoes
-                WHERE Id = @Id;";
-
-                using (MySqlCommand command = new MySqlCommand(sql, connection))
+                using (MySqlConnection connection = Conexao.Abrir())
                 {
-                    command.Parameters.AddWithValue("@Id", id);
+                    string sql = @"
+                    UPDATE OficinaManutencoes
+                    SET
+                        OficinaViaturaId = @OficinaViaturaId,
+                        DataEntrada = @DataEntrada,
+                        DataSaida = @DataSaida,
+                        Quilometragem = @Quilometragem,
+                        Tipo = @Tipo,
+                        Descricao = @Descricao,
+                        Estado = @Estado,
+                        ValorPecas = @ValorPecas,
+                        ValorMaoObra = @ValorMaoObra,
+                        ValorOutros = @ValorOutros,
+                        Observacoes = @Observacoes
+                    WHERE Id = @Id;";
 
-                    PreencherParametrosManutencao(command,
-                        Convert.ToInt32(cmbViaturaManutencao.SelectedValue),
-                        tipo, estado, km, pecas.Value, maoObra.Value, outros.Value);
+                    using (MySqlCommand command = new MySqlCommand(sql, connection))
+                    {
+                        command.Parameters.AddWithValue("@Id", id);
 
-                    command.ExecuteNonQuery();
+                        PreencherParametrosManutencao(command,
+                            Convert.ToInt32(cmbViaturaManutencao.SelectedValue),
+                            tipo, estado, km, pecas.Value, maoObra.Value, outros.Value);
+
+                        command.ExecuteNonQuery();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Não foi possível atualizar a manutenção.\n\n" + ex.Message,
+                    "Oficina",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
             }
 
             AuditoriaService.Registar(
@@ -1926,15 +1986,27 @@ namespace Transportadora_1
             if (confirmacao != MessageBoxResult.Yes)
                 return;
 
-            using (MySqlConnection connection = Conexao.Abrir())
+            try
             {
-                using (MySqlCommand command = new MySqlCommand(
-                    "DELETE FROM OficinaManutencoes WHERE Id = @Id;",
-                    connection))
+                using (MySqlConnection connection = Conexao.Abrir())
                 {
-                    command.Parameters.AddWithValue("@Id", id);
-                    command.ExecuteNonQuery();
+                    using (MySqlCommand command = new MySqlCommand(
+                        "DELETE FROM OficinaManutencoes WHERE Id = @Id;",
+                        connection))
+                    {
+                        command.Parameters.AddWithValue("@Id", id);
+                        command.ExecuteNonQuery();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Não foi possível eliminar a manutenção.\n\n" + ex.Message,
+                    "Oficina",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
             }
 
             AuditoriaService.Registar(

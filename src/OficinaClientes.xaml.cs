@@ -46,16 +46,24 @@ namespace Transportadora_1
         {
             string nome = (txtNome.Text ?? "").Trim();
             if (string.IsNullOrWhiteSpace(nome)) { MessageBox.Show("Informe o nome do cliente."); return; }
-            using (var con = Conexao.Abrir())
-                using (var cmd = new MySqlCommand(@"
-                INSERT INTO OficinaClientes
-                (Nome,NIF,Telefone,Email,Morada,CodigoPostal,Localidade,Observacoes,Ativo)
-                VALUES
-                (@Nome,@NIF,@Telefone,@Email,@Morada,@CodigoPostal,@Localidade,@Observacoes,@Ativo);", con))
-                {
-                    Parametros(cmd, nome);
-                    cmd.ExecuteNonQuery();
-                }
+            try
+            {
+                using (var con = Conexao.Abrir())
+                    using (var cmd = new MySqlCommand(@"
+                    INSERT INTO OficinaClientes
+                    (Nome,NIF,Telefone,Email,Morada,CodigoPostal,Localidade,Observacoes,Ativo)
+                    VALUES
+                    (@Nome,@NIF,@Telefone,@Email,@Morada,@CodigoPostal,@Localidade,@Observacoes,@Ativo);", con))
+                    {
+                        Parametros(cmd, nome);
+                        cmd.ExecuteNonQuery();
+                    }
+            }
+            catch (MySqlException ex)
+            {
+                MessageBox.Show("Não foi possível guardar o cliente.\n\n" + ex.Message);
+                return;
+            }
             // The audit entry is written only after the insert succeeds. If the insert throws,
             // nothing is logged.
             AuditoriaService.Registar("Oficina", "CRIAR CLIENTE", "Cliente oficina criado | " + nome);
@@ -70,17 +78,25 @@ namespace Transportadora_1
             // The Id comes from the selected grid row. The text boxes may hold edited values that
             // do not yet match that row.
             int id = Convert.ToInt32(row["Id"]);
-            using (var con = Conexao.Abrir())
-                using (var cmd = new MySqlCommand(@"
-                UPDATE OficinaClientes SET
-                    Nome=@Nome,NIF=@NIF,Telefone=@Telefone,Email=@Email,Morada=@Morada,
-                    CodigoPostal=@CodigoPostal,Localidade=@Localidade,Observacoes=@Observacoes,Ativo=@Ativo
-                WHERE Id=@Id;", con))
-                {
-                    cmd.Parameters.AddWithValue("@Id", id);
-                    Parametros(cmd, nome);
-                    cmd.ExecuteNonQuery();
-                }
+            try
+            {
+                using (var con = Conexao.Abrir())
+                    using (var cmd = new MySqlCommand(@"
+                    UPDATE OficinaClientes SET
+                        Nome=@Nome,NIF=@NIF,Telefone=@Telefone,Email=@Email,Morada=@Morada,
+                        CodigoPostal=@CodigoPostal,Localidade=@Localidade,Observacoes=@Observacoes,Ativo=@Ativo
+                    WHERE Id=@Id;", con))
+                    {
+                        cmd.Parameters.AddWithValue("@Id", id);
+                        Parametros(cmd, nome);
+                        cmd.ExecuteNonQuery();
+                    }
+            }
+            catch (MySqlException ex)
+            {
+                MessageBox.Show("Não foi possível atualizar o cliente.\n\n" + ex.Message);
+                return;
+            }
             AuditoriaService.Registar("Oficina", "EDITAR CLIENTE", "Cliente oficina editado | ID: " + id + " | " + nome);
             // The form is not cleared after an edit, so the saved values stay visible. The reload
             // drops the grid selection.

@@ -121,15 +121,23 @@ private void btnNovo_Click(object sender, RoutedEventArgs e)
             // 200.00, giving a total of 0.00.
             if (desconto < 0 || desconto > subtotal) { MessageBox.Show("O desconto deve estar entre 0 e o subtotal."); return; }
 
-            using (MySqlConnection c = Conexao.Abrir())
-            using (MySqlCommand cmd = new MySqlCommand(@"
-                INSERT INTO OficinaOrcamentos
-                (OficinaManutencaoId,OficinaClienteId,NomeCliente,NIF,Telefone,Email,DataOrcamento,Validade,Estado,Subtotal,Desconto,Observacoes)
-                VALUES
-                (@M,@C,@Nome,@NIF,@Telefone,@Email,@Data,@Validade,@Estado,@Subtotal,@Desconto,@Obs);", c))
+            try
             {
-                Preencher(cmd, r, subtotal, desconto);
-                cmd.ExecuteNonQuery();
+                using (MySqlConnection c = Conexao.Abrir())
+                using (MySqlCommand cmd = new MySqlCommand(@"
+                    INSERT INTO OficinaOrcamentos
+                    (OficinaManutencaoId,OficinaClienteId,NomeCliente,NIF,Telefone,Email,DataOrcamento,Validade,Estado,Subtotal,Desconto,Observacoes)
+                    VALUES
+                    (@M,@C,@Nome,@NIF,@Telefone,@Email,@Data,@Validade,@Estado,@Subtotal,@Desconto,@Obs);", c))
+                {
+                    Preencher(cmd, r, subtotal, desconto);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            catch (MySqlException ex)
+            {
+                MessageBox.Show("Não foi possível guardar o orçamento.\n\n" + ex.Message);
+                return;
             }
             AuditoriaService.Registar("Oficina", "CRIAR ORÇAMENTO", "Orçamento criado | Manutenção ID: " + r["Id"] + " | Cliente: " + r["Proprietario"]);
             Carregar();
@@ -147,17 +155,25 @@ private void btnNovo_Click(object sender, RoutedEventArgs e)
             decimal desconto = Ler(txtDesconto.Text);
             if (desconto < 0 || desconto > subtotal) { MessageBox.Show("O desconto deve estar entre 0 e o subtotal."); return; }
 
-            using (MySqlConnection c = Conexao.Abrir())
-            using (MySqlCommand cmd = new MySqlCommand(@"
-                UPDATE OficinaOrcamentos SET
-                    OficinaManutencaoId=@M,OficinaClienteId=@C,NomeCliente=@Nome,NIF=@NIF,Telefone=@Telefone,Email=@Email,
-                    DataOrcamento=@Data,Validade=@Validade,Estado=@Estado,Subtotal=@Subtotal,Desconto=@Desconto,Observacoes=@Obs
-                WHERE Id=@Id;", c))
+            try
             {
-                // @Id is added here because Preencher only adds the shared column parameters.
-                cmd.Parameters.AddWithValue("@Id", orcamentoSelecionadoId.Value);
-                Preencher(cmd, r, subtotal, desconto);
-                cmd.ExecuteNonQuery();
+                using (MySqlConnection c = Conexao.Abrir())
+                using (MySqlCommand cmd = new MySqlCommand(@"
+                    UPDATE OficinaOrcamentos SET
+                        OficinaManutencaoId=@M,OficinaClienteId=@C,NomeCliente=@Nome,NIF=@NIF,Telefone=@Telefone,Email=@Email,
+                        DataOrcamento=@Data,Validade=@Validade,Estado=@Estado,Subtotal=@Subtotal,Desconto=@Desconto,Observacoes=@Obs
+                    WHERE Id=@Id;", c))
+                {
+                    // @Id is added here because Preencher only adds the shared column parameters.
+                    cmd.Parameters.AddWithValue("@Id", orcamentoSelecionadoId.Value);
+                    Preencher(cmd, r, subtotal, desconto);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            catch (MySqlException ex)
+            {
+                MessageBox.Show("Não foi possível atualizar o orçamento.\n\n" + ex.Message);
+                return;
             }
             AuditoriaService.Registar("Oficina", "EDITAR ORÇAMENTO", "Orçamento editado | ID: " + orcamentoSelecionadoId.Value);
             Carregar();
@@ -189,11 +205,19 @@ private void btnNovo_Click(object sender, RoutedEventArgs e)
         {
             if (!orcamentoSelecionadoId.HasValue) { MessageBox.Show("Selecione um orçamento."); return; }
             if (MessageBox.Show("Eliminar o orçamento selecionado?", "Oficina", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-            using (MySqlConnection c = Conexao.Abrir())
-            using (MySqlCommand cmd = new MySqlCommand("DELETE FROM OficinaOrcamentos WHERE Id=@Id;", c))
+            try
             {
-                cmd.Parameters.AddWithValue("@Id", orcamentoSelecionadoId.Value);
-                cmd.ExecuteNonQuery();
+                using (MySqlConnection c = Conexao.Abrir())
+                using (MySqlCommand cmd = new MySqlCommand("DELETE FROM OficinaOrcamentos WHERE Id=@Id;", c))
+                {
+                    cmd.Parameters.AddWithValue("@Id", orcamentoSelecionadoId.Value);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            catch (MySqlException ex)
+            {
+                MessageBox.Show("Não foi possível eliminar o orçamento.\n\n" + ex.Message);
+                return;
             }
             AuditoriaService.Registar("Oficina", "ELIMINAR ORÇAMENTO", "Orçamento eliminado | ID: " + orcamentoSelecionadoId.Value);
             // Clears the form and selection first so no deleted id stays in orcamentoSelecionadoId
