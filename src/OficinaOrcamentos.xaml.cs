@@ -336,7 +336,8 @@ private void btnNovo_Click(object sender, RoutedEventArgs e)
             // Parses first in the current culture, then retries with commas turned into dots under
             // the invariant culture, so "12,50" and "12.50" both read as 12.5; the " €" suffix
             // added by AtualizarValores is stripped first. Anything unparseable counts as 0.
-            if (decimal.TryParse((s ?? "").Replace(" €", "").Trim(), FormatoNumero.Estilo(s), System.Globalization.CultureInfo.CurrentCulture, out n)) return n;
+            string texto = (s ?? "").Replace(" €", "").Trim();
+            if (decimal.TryParse(texto, FormatoNumero.Estilo(texto), System.Globalization.CultureInfo.CurrentCulture, out n)) return n;
             if (decimal.TryParse((s ?? "").Replace(" €", "").Replace(",", ".").Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out n)) return n;
             return 0;
         }
