@@ -1,7 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Media.Animation;
 
 namespace Transportadora_1;
 
@@ -15,13 +12,11 @@ public class App : Application
         splash.Show();
     }
 
-    [System.STAThread()]
-    [System.Diagnostics.DebuggerNonUserCode()]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+    [System.STAThread]
     public static void Main()
     {
-        var sp = new System.Windows.SplashScreen("assets/splash.png");
-        sp.Show(autoClose: true);
+        var ecraInicial = new System.Windows.SplashScreen("assets/splash.png");
+        ecraInicial.Show(autoClose: true);
 
         var app = new App();
         app.Run();

@@ -177,7 +177,7 @@ namespace Transportadora_1
                     cmd.Parameters.Add("@Categoria", MySqlDbType.VarChar, 100).Value =
                         categoriaFiltro;
 
-                    // US6.08: novo filtro por origem.
+                    // Filtro por origem.
                     // Este parâmetro vem do ComboBox cmbFiltroOrigem.
                     cmd.Parameters.Add("@Origem", MySqlDbType.VarChar, 30).Value =
                         origemFiltro;
@@ -727,7 +727,7 @@ namespace Transportadora_1
                 ? (DateTime?)Convert.ToDateTime(linha["DataLancamento"])
                 : null;
 
-            // US6.07: antes de eliminar, verifica se o registo foi criado automaticamente por uma rota.
+            // Antes de eliminar, verifica se o registo foi criado automaticamente por uma rota.
             // Se foi, avisa o utilizador que o sistema pode recriar o lucro na próxima sincronização.
             bool foiCriadoPorRota = linha.Row.Table.Columns.Contains("RotaId")
                                     && linha["RotaId"] != DBNull.Value;
@@ -878,7 +878,7 @@ namespace Transportadora_1
         }
 
         // -----------------------------------------------------------------------------
-        // US6.12 SELEÇÃO MÚLTIPLA + RELATÓRIO, EXCEL, PDF E IMPRESSÃO
+        // SELEÇÃO MÚLTIPLA + RELATÓRIO, EXCEL, PDF E IMPRESSÃO
         // 1) Selecionar com Ctrl/Shift e ver relatório do resultado.
         // 2) Exportar apenas os registos selecionados para Excel.
         // 3) Exportar apenas os registos selecionados para PDF.

@@ -652,12 +652,12 @@ namespace Transportadora_1
 
             int segurosExpirados = 0;
             int segurosAExpirar = 0;
-            using (MySqlDataReader read = cmdSeguros.ExecuteReader())
+            using (MySqlDataReader leitor = cmdSeguros.ExecuteReader())
             {
-                if (read.Read())
+                if (leitor.Read())
                 {
-                    segurosExpirados = read["Expirados"] == DBNull.Value ? 0 : Convert.ToInt32(read["Expirados"]);
-                    segurosAExpirar = read["AExpirar"] == DBNull.Value ? 0 : Convert.ToInt32(read["AExpirar"]);
+                    segurosExpirados = leitor["Expirados"] == DBNull.Value ? 0 : Convert.ToInt32(leitor["Expirados"]);
+                    segurosAExpirar = leitor["AExpirar"] == DBNull.Value ? 0 : Convert.ToInt32(leitor["AExpirar"]);
                 }
             }
 
@@ -677,12 +677,12 @@ namespace Transportadora_1
 
             int inspecoesExpiradas = 0;
             int inspecoesAExpirar = 0;
-            using (MySqlDataReader read = cmdInspecoes.ExecuteReader())
+            using (MySqlDataReader leitor = cmdInspecoes.ExecuteReader())
             {
-                if (read.Read())
+                if (leitor.Read())
                 {
-                    inspecoesExpiradas = read["Expiradas"] == DBNull.Value ? 0 : Convert.ToInt32(read["Expiradas"]);
-                    inspecoesAExpirar = read["AExpirar"] == DBNull.Value ? 0 : Convert.ToInt32(read["AExpirar"]);
+                    inspecoesExpiradas = leitor["Expiradas"] == DBNull.Value ? 0 : Convert.ToInt32(leitor["Expiradas"]);
+                    inspecoesAExpirar = leitor["AExpirar"] == DBNull.Value ? 0 : Convert.ToInt32(leitor["AExpirar"]);
                 }
             }
 
@@ -704,12 +704,12 @@ namespace Transportadora_1
 
             int tacografoExpirado = 0;
             int tacografoAExpirar = 0;
-            using (MySqlDataReader read = cmdTacografo.ExecuteReader())
+            using (MySqlDataReader leitor = cmdTacografo.ExecuteReader())
             {
-                if (read.Read())
+                if (leitor.Read())
                 {
-                    tacografoExpirado = read["Expirados"] == DBNull.Value ? 0 : Convert.ToInt32(read["Expirados"]);
-                    tacografoAExpirar = read["AExpirar"] == DBNull.Value ? 0 : Convert.ToInt32(read["AExpirar"]);
+                    tacografoExpirado = leitor["Expirados"] == DBNull.Value ? 0 : Convert.ToInt32(leitor["Expirados"]);
+                    tacografoAExpirar = leitor["AExpirar"] == DBNull.Value ? 0 : Convert.ToInt32(leitor["AExpirar"]);
                 }
             }
 
