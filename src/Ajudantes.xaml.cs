@@ -197,11 +197,11 @@ namespace Transportadora_1
                                 txtNIF.Text.Trim()
                             );
 
-                            int existicenciasNif = Convert.ToInt32(
+                            int ocorrenciasNif = Convert.ToInt32(
                                 verificarNif.ExecuteScalar()
                             );
 
-                            if (existicenciasNif > 0)
+                            if (ocorrenciasNif > 0)
                             {
                                 MessageBox.Show(
                                     "Já existe um ajudante registado com este NIF.",
@@ -383,11 +383,11 @@ namespace Transportadora_1
                                 txtNIF.Text.Trim()
                             );
 
-                            int existicenciasNif = Convert.ToInt32(
+                            int ocorrenciasNif = Convert.ToInt32(
                                 verificarNif.ExecuteScalar()
                             );
 
-                            if (existicenciasNif > 0)
+                            if (ocorrenciasNif > 0)
                             {
                                 MessageBox.Show(
                                     "Já existe outro ajudante registado com este NIF.",

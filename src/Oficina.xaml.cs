@@ -785,7 +785,7 @@ namespace Transportadora_1
 
             cmd.Parameters.AddWithValue(
                 "@Referencia",
-                ValorOuDbNull(
+                ValorOuDBNull(
                     txtReferenciaPeca.Text));
 
             cmd.Parameters.AddWithValue(
@@ -802,7 +802,7 @@ namespace Transportadora_1
 
             cmd.Parameters.AddWithValue(
                 "@Observacoes",
-                ValorOuDbNull(
+                ValorOuDBNull(
                     txtObservacoesPeca.Text));
         }
 
@@ -1037,15 +1037,15 @@ namespace Transportadora_1
             int? km)
         {
             cmd.Parameters.AddWithValue("@Matricula", matricula);
-            cmd.Parameters.AddWithValue("@Marca", ValorOuDbNull(txtMarca.Text));
-            cmd.Parameters.AddWithValue("@Modelo", ValorOuDbNull(txtModelo.Text));
+            cmd.Parameters.AddWithValue("@Marca", ValorOuDBNull(txtMarca.Text));
+            cmd.Parameters.AddWithValue("@Modelo", ValorOuDBNull(txtModelo.Text));
             cmd.Parameters.AddWithValue("@Ano", ano.HasValue ? (object)ano.Value : DBNull.Value);
-            cmd.Parameters.AddWithValue("@Proprietario", ValorOuDbNull(txtProprietario.Text));
-            cmd.Parameters.AddWithValue("@NIF", ValorOuDbNull(txtNif.Text));
-            cmd.Parameters.AddWithValue("@Telefone", ValorOuDbNull(txtTelefone.Text));
-            cmd.Parameters.AddWithValue("@Email", ValorOuDbNull(txtEmail.Text));
+            cmd.Parameters.AddWithValue("@Proprietario", ValorOuDBNull(txtProprietario.Text));
+            cmd.Parameters.AddWithValue("@NIF", ValorOuDBNull(txtNif.Text));
+            cmd.Parameters.AddWithValue("@Telefone", ValorOuDBNull(txtTelefone.Text));
+            cmd.Parameters.AddWithValue("@Email", ValorOuDBNull(txtEmail.Text));
             cmd.Parameters.AddWithValue("@Quilometragem", km.HasValue ? (object)km.Value : DBNull.Value);
-            cmd.Parameters.AddWithValue("@Observacoes", ValorOuDbNull(txtObservacoesViatura.Text));
+            cmd.Parameters.AddWithValue("@Observacoes", ValorOuDBNull(txtObservacoesViatura.Text));
         }
 
         private void btnEliminarViatura_Click(object sender, RoutedEventArgs e)
@@ -1957,12 +1957,12 @@ namespace Transportadora_1
             cmd.Parameters.AddWithValue("@Quilometragem",
                 km.HasValue ? (object)km.Value : DBNull.Value);
             cmd.Parameters.AddWithValue("@Tipo", tipo);
-            cmd.Parameters.AddWithValue("@Descricao", ValorOuDbNull(txtDescricaoManutencao.Text));
+            cmd.Parameters.AddWithValue("@Descricao", ValorOuDBNull(txtDescricaoManutencao.Text));
             cmd.Parameters.AddWithValue("@Estado", estado);
             cmd.Parameters.AddWithValue("@ValorPecas", pecas);
             cmd.Parameters.AddWithValue("@ValorMaoObra", maoObra);
             cmd.Parameters.AddWithValue("@ValorOutros", outros);
-            cmd.Parameters.AddWithValue("@Observacoes", ValorOuDbNull(txtObservacoesManutencao.Text));
+            cmd.Parameters.AddWithValue("@Observacoes", ValorOuDBNull(txtObservacoesManutencao.Text));
         }
 
         private void btnEliminarManutencao_Click(object sender, RoutedEventArgs e)
@@ -2124,7 +2124,7 @@ namespace Transportadora_1
         /// <summary>
         /// Blank or whitespace-only text is stored as NULL. Anything else is stored trimmed.
         /// </summary>
-        private static object ValorOuDbNull(string texto)
+        private static object ValorOuDBNull(string texto)
         {
             return string.IsNullOrWhiteSpace(texto)
                 ? (object)DBNull.Value
