@@ -46,8 +46,8 @@ namespace Transportadora_1
 
             if (propriedade != null && propriedade.PropertyType == typeof(bool))
             {
-                object Valor = propriedade.GetValue(null, null);
-                if (Valor is bool) return (bool)Valor;
+                object valor = propriedade.GetValue(null, null);
+                if (valor is bool) return (bool)valor;
             }
 
             return valorPadrao;
