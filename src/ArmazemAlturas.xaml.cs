@@ -174,7 +174,7 @@ namespace Transportadora_1
                   SELECT Id,
        Numero,
        CONCAT(
-           LPAD(Numero, 2, '0'),
+           LPAD(Numero, GREATEST(CHAR_LENGTH(Numero), 2), '0'),
            CASE
                WHEN IFNULL(Descricao, '') = '' THEN ''
                ELSE CONCAT(' - ', Descricao)
@@ -221,10 +221,10 @@ ORDER BY Numero";
                         C.ArmazemId,
                         A.Codigo AS ArmazemCodigo,
                         C.Codigo AS CorredorCodigo,
-                        LPAD(P.Numero, 2, '0')
+                        LPAD(P.Numero, GREATEST(CHAR_LENGTH(P.Numero), 2), '0')
                             AS PosicaoCodigo,
                         H.Numero,
-                        LPAD(H.Numero, 2, '0')
+                        LPAD(H.Numero, GREATEST(CHAR_LENGTH(H.Numero), 2), '0')
                             AS Codigo,
                         H.Descricao,
                         H.Estado,
@@ -328,7 +328,7 @@ ORDER BY Numero";
                 string sql = @"
                 SELECT
                     H.PosicaoId,
-                    CONCAT(IFNULL(C.Codigo, ''), '-', LPAD(P.Numero, 2, '0'))
+                    CONCAT(IFNULL(C.Codigo, ''), '-', LPAD(P.Numero, GREATEST(CHAR_LENGTH(P.Numero), 2), '0'))
                         AS PosicaoDescricao,
                     H.Numero,
                     H.Descricao,
@@ -413,7 +413,7 @@ ORDER BY Numero";
                 string sql = @"
                 SELECT
                     CONCAT(IFNULL(C.Codigo, ''), '-',
-                    LPAD(P.Numero, 2, '0'))
+                    LPAD(P.Numero, GREATEST(CHAR_LENGTH(P.Numero), 2), '0'))
                 FROM Posicoes P
                 LEFT JOIN Corredores C
                     ON C.Id = P.CorredorId

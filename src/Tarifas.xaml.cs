@@ -410,8 +410,8 @@ namespace Transportadora_1
 
         /// <summary>
         /// The old values are read before the UPDATE runs; reading them afterwards would make every
-        /// field look unchanged. That read, and building the detail text, happen outside the try,
-        /// so a database error at that stage is not caught here.
+        /// field look unchanged. That read, and building the detail text, happen inside the try,
+        /// so a database error at that stage is shown by MostrarErroSql.
         /// </summary>
         private void btnEditar_Click(
             object sender,
